@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using NvrProtocol;
 using RTSPTools;
 
 namespace Nvr;

@@ -84,7 +84,7 @@ public sealed class NvrClient : IDisposable
     /// one caller pays for the password exchange at a time. Never waited on forever.
     internal static (TcpClient tcp, SslStream tls, string fingerprint, CameraListMessage cameras) Open(
         string host, int port, string user, string password, Func<string, bool> trustCertificate, TimeSpan? timeout) =>
-        Open(host, port, user, password, trustCertificate, timeout, null);
+        Open(host, port, user, password, trustCertificate, timeout, null) is var r ? (r.tcp, r.tls, r.fingerprint, r.cameras) : default;
 
     /// Ask `firstRequest` for the first frame while the token handshake is still going, with the camera list (or its
     /// stamp): the login frame leaves at the same moment as it would have on its own, so neither is waiting for a
@@ -99,7 +99,7 @@ public sealed class NvrClient : IDisposable
         bool gateOpen = false;
         if (NvrSessionTokens.Find(host, port, user, password) == null)
         {
-            var gate = NvrSessionTokens.Gate(host, port, user, password, create: false);
+            var gate = NvrSessionTokens.Gate(host, port, user, password, always: false);
             // Another connection for the same NVR and user may be logging in with the password: wait for it rather
             // than pay for a second password exchange, but never past the timeout.
             if (gate != null)
@@ -112,12 +112,12 @@ public sealed class NvrClient : IDisposable
                     gate.Release(); // only to let go of it: the token it left is looked up below
             }
         }
-        // The gate is released with create: true so that the release reaches the same gate even if
+        // The gate is released with always: true so that the release reaches the same gate even if
         // it was not found earlier, and it happens on failure as well as success, so no waiter is
         // kept until its timeout.
         if (gateOpen)
             try { return PasswordLogin(host, port, user, password, trustCertificate, timeout); }
-            finally { NvrSessionTokens.Gate(host, port, user, password, create: true).Release(); }
+            finally { NvrSessionTokens.Gate(host, port, user, password, always: true).Release(); }
 
         // Looked up again, because a login that finished while this caller waited may have left a
         // token.
@@ -131,8 +131,8 @@ public sealed class NvrClient : IDisposable
                 // and the stamp is only sent then, since an "unchanged" reply is only useful with
                 // that list.
                 bool overlap = firstRequest != null && token.Cameras != null;
-                Protocol.WriteJson(tls, new LoginRequest("login", user, null, token.Token, SubscribeEvents: false,
-                    KnownListStamp: overlap ? token.Stamp : null));
+                Protocol.WriteJson(tls, new LoginRequest("login", user, null, token.Token, WantToken: false,
+                    ListStamp: overlap ? token.Stamp : null));
                 // Written right after the login frame and before any reply is read, so both travel
                 // together and no round trip comes between them.
                 object? first = overlap ? firstRequest!(token.Cameras) : null;
@@ -263,9 +263,9 @@ public sealed class NvrClient : IDisposable
         CameraListMessage? cameras = null;
         try
         {
-            // Only the password login subscribes to events. Token logins send SubscribeEvents:
+            // Only the password login asks for a session token. Token logins send WantToken:
             // false.
-            Protocol.WriteJson(tls, new LoginRequest("login", user, password, null, SubscribeEvents: true));
+            Protocol.WriteJson(tls, new LoginRequest("login", user, password, null, WantToken: true));
             var reply = Protocol.ReadFrame(tls, 1 << 20);
             if (reply is { Item1: 1 })
                 cameras = JsonSerializer.Deserialize<CameraListMessage>(reply.Value.Item2, Protocol.Json);

@@ -202,12 +202,12 @@ public static class NvrSpareConnections
             Protocol.WriteJson(s.Tls, new SimpleMessage("ping"));
             while (true)
             {
-                var frame = Protocol.ReadFrame(s.Tls);
+                var frame = Protocol.ReadFrame(s.Tls, Protocol.MaxReplyFrame);
                 if (frame is not { } f) return null;
                 // Only type-1 frames are parsed as JSON; other frames that come in before the pong
                 // are skipped.
-                if (f.type != 1) continue;
-                using var document = JsonDocument.Parse(f.payload); if (Protocol.TypeOf(document) == "pong") return s with { PingedUtc = DateTime.UtcNow };
+                if (f.Kind != 1) continue;
+                using var document = JsonDocument.Parse(f.Payload); if (Protocol.TypeOf(document) == "pong") return s with { PingedUtc = DateTime.UtcNow };
             }
         }
         catch (Exception)
@@ -230,12 +230,12 @@ public static class NvrSpareConnections
         Protocol.WriteJson(s.Tls, new SimpleMessage("cameras"));
         while (true)
         {
-            var frame = Protocol.ReadFrame(s.Tls)
+            var frame = Protocol.ReadFrame(s.Tls, Protocol.MaxReplyFrame)
                         ?? throw new System.IO.IOException("The NVR closed the spare connection.");
             // Skips null and non-JSON frames; any JSON message other than cameras or error is also
             // ignored until one of those arrives.
-            if (frame is not { type: 1 }) continue;
-            using var document = JsonDocument.Parse(frame.payload);
+            if (frame is not { Kind: 1 }) continue;
+            using var document = JsonDocument.Parse(frame.Payload);
             switch (Protocol.TypeOf(document))
             {
                 case "cameras":

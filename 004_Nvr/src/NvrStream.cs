@@ -47,7 +47,7 @@ public sealed class NvrStream : IDisposable
                                  Func<CameraInfo, string>? chooseProfile = null, TimeSpan? connectTimeout = null,
                                  bool audio = false) =>
         Open(host, port, user, password, trustCertificate, cameraId, connectTimeout,
-             camera => new StreamRequest("stream", camera.Id, chooseProfile?.Invoke(camera), AudioRequest: audio));
+             camera => new StreamRequest("stream", camera.Id, chooseProfile?.Invoke(camera), Audio: audio));
 
     /// <summary>Play back the camera's recording from <paramref name="fromUtc"/>, at
     /// <paramref name="speed"/> times the recorded pace; <paramref name="toUtc"/> ends it earlier.</summary>
@@ -77,8 +77,8 @@ public sealed class NvrStream : IDisposable
             {
                 // The camera list was fresh when the connection was made; a camera switched on or
                 // renamed since should not look missing now.
-                var cameras = NvrSpareConnections.RefreshCameras(spare);
-                var opened = Request(spare.Tcp, spare.Tls, spare.Fingerprint, cameras, user, cameraId,
+                var spareCameras = NvrSpareConnections.RefreshCameras(spare);
+                var opened = Request(spare.Tcp, spare.Tls, spare.Fingerprint, spareCameras, user, cameraId,
                                      request, fromSpare: true);
                 // The info is set after Request returns; a failed open never carries it.
                 opened.OpenInfo = $"spare connection, {clock.ElapsedMilliseconds} ms";
@@ -138,9 +138,9 @@ public sealed class NvrStream : IDisposable
                     ?? throw new NvrException("The NVR closed the connection before the video started.");
                 // Only type 1 frames carry JSON; video or audio arriving before streamStart is
                 // dropped.
-                if (frame.type != 1)
+                if (frame.Kind != 1)
                     continue;
-                using var doc = JsonDocument.Parse(frame.bytes);
+                using var doc = JsonDocument.Parse(frame.Payload);
                 switch (Protocol.TypeOf(doc))
                 {
                     case "streamStart":

@@ -31,13 +31,13 @@ public sealed class NvrTunnel : IDisposable
     {
         // The tunnel never uses a spare connection: each tunnel dials and logs in afresh and keeps
         // its connection for itself.
-        var (tcp, tls, _, _) = NvrClient.Open(host, port, user, password, trustCertificate);
+        var (tcp, tls, _, _) = NvrClient.Open(host, port, user, password, trustCertificate, null);
         try
         {
             Protocol.WriteJson(tls, new TunnelRequest("tunnel", cameraId, cameraPort));
             var reply = Protocol.ReadFrame(tls, 1024 * 1024)
                         ?? throw new NvrException("The NVR closed the connection.");
-            using var doc = JsonDocument.Parse(reply.bytes);
+            using var doc = JsonDocument.Parse(reply.Payload);
             // Any reply that is not an error is read as the tunnel opening; its type is not
             // checked further.
             if (Protocol.TypeOf(doc) == "error")
