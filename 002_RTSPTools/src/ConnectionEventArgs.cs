@@ -5,12 +5,12 @@ namespace RTSPTools;
 /// </summary>
 public sealed class ConnectionEventArgs : EventArgs
 {
-    public ConnectionEventArgs(DisconnectReason reason, string message, bool willRetry = false, Exception exception = null)
+    public ConnectionEventArgs(DisconnectReason reason, string message, bool isRetryable = false, Exception exception = null)
     {
         Reason = reason;
         // A null message becomes empty, so ToString never prints "null".
         Message = message ?? string.Empty;
-        WillRetry = willRetry;
+        WillRetry = isRetryable;
         Exception = exception;
     }
 

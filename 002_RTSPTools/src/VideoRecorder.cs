@@ -373,7 +373,7 @@ public sealed class VideoRecorder : IDisposable
         PushSample(sample, isKeyFrame, rtpTimestamp);
     }
 
-    private static int FindStartCode(byte[] data, int from, Func<byte, bool> code)
+    internal static int FindStartCode(byte[] data, int from, Func<byte, bool> code)
     {
         for (var i = from; i + 3 < data.Length; i++)
             if (data[i] == 0 && data[i + 1] == 0 && data[i + 2] == 1 && code(data[i + 3]))

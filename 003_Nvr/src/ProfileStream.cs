@@ -276,7 +276,7 @@ public sealed class ProfileStream : IDisposable
 
         var url = StreamUrl(Camera.Config, Profile);
         var session = new RtspSession(url, Camera.Config.Username, Camera.Config.Password,
-            frameTimestampTimeout: TimeSpan.FromSeconds(10), loggerFactory: _loggers);
+            staleThreshold: TimeSpan.FromSeconds(10), loggerFactory: _loggers);
         if (Profile.FrameRate > 0) session.DeclaredFrameRate = Profile.FrameRate;
         // Audio is recorded only when this profile records and the camera is set to record audio.
         session.RecordAudio = Records && Camera.Config.RecordAudio;

@@ -30,7 +30,7 @@ internal static class ProfileTester
         string? failure = null;
         using ManualResetEventSlim failed = new(initialState: false);
 
-        using RtspSession session = new(url, user, password, connectTimeout: TimeSpan.FromSeconds(10), loggers);
+        using RtspSession session = new(url, user, password, staleThreshold: TimeSpan.FromSeconds(10), loggers);
 
         session.Disconnected += (_, e) =>
         {

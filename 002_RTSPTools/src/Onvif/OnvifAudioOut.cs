@@ -232,7 +232,7 @@ public static class RtspDescribe
         return (status, headers, body);
     }
 
-    private static string? Authorization(string challenge, string? user, string password,
+    internal static string? Authorization(string challenge, string? user, string password,
         string method, string target)
     {
         string Param(string name) => Regex.Match(challenge, name + "=\"?([^\",]*)\"?",

@@ -95,36 +95,20 @@ public sealed partial class OnvifEventListener
 	/// clock minutes adrift rejects the subscription as not yet valid. The
 	/// host's time is used instead only when the camera's reply could not be read.
 	bool ReadCameraClock(out string why) {
-		XElement utc;
+		XDocument system;
 		try {
-			var system = Post(BaseUrl + "/onvif/device_service",
+			system = Post(BaseUrl + "/onvif/device_service",
 				"<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\"><s:Body>" +
 				"<GetSystemDateAndTime xmlns=\"http://www.onvif.org/ver10/device/wsdl\"/>" +
 				"</s:Body></s:Envelope>", TimeSpan.FromSeconds(8));
-			utc = system.Descendants().FirstOrDefault(e => e.Name.LocalName == "UTCDateTime");
 		}
 		catch (Exception ex) { why = "The camera did not answer: " + ex.Message; return false; }
 
 		// A read that misses leaves the offset at zero and the subscription is
 		// tried on the host's clock.
-		try {
-			// A missing or unreadable field gives -1, which the DateTime constructor rejects, and
-			// that leaves the offset at zero.
-			var cameraUtc = new DateTime(Num("Date", "Year"), Num("Date", "Month"), Num("Date", "Day"),
-				Num("Time", "Hour"), Num("Time", "Minute"), Num("Time", "Second"), DateTimeKind.Utc);
-			// Positive when the host is ahead, e.g. host 12:05:00 against camera 12:00:00 gives +5
-			// min, which the digest takes off the host's time.
-			_clockOffset = DateTime.UtcNow - cameraUtc;
-		}
-		catch { _clockOffset = TimeSpan.Zero; }
-
+		_clockOffset = OnvifSoapClient.ClockOffset(system);
 		why = "";
 		return true;
-
-		int Num(string section, string name) {
-			var s = utc?.Elements().FirstOrDefault(e => e.Name.LocalName == section)?.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
-			return int.TryParse(s, out var v) ? v : -1;
-		}
 	}
 	void PullUntilFailure() {
 		// With the default 60 s subscription, renewal comes due 30 s in; a pull can take up to

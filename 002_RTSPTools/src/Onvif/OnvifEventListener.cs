@@ -59,66 +59,16 @@ public sealed partial class OnvifEventListener : IDisposable
 
 	// --- SOAP client (mirrors OnvifComms, but gets the service path itself) ---
 	XDocument Call(string url, string action, string body, List<XElement> referenceParameters, TimeSpan? timeout = null) {
-		OnvifComms.GetPasswordDigest(_password, _clockOffset, out var nonce64, out var created, out var digest);
-
-		var header = new StringBuilder();
-		header.Append($"<a:Action s:mustUnderstand=\"1\">{action}</a:Action>");
-		header.Append($"<a:MessageID>urn:uuid:{Guid.NewGuid()}</a:MessageID>");
-		header.Append("<a:ReplyTo><a:Address>http://www.w3.org/2005/08/addressing/anonymous</a:Address></a:ReplyTo>");
-		header.Append($"<a:To s:mustUnderstand=\"1\">{WebUtility.HtmlEncode(url)}</a:To>");
-		// The flag is added to a fresh copy; the subscription reply's blocks
-		// are kept as the camera returned them.
-		foreach (var p in referenceParameters ?? []) {
-			var parameter = new XElement(p);
-			parameter.SetAttributeValue(XName.Get("IsReferenceParameter", "http://www.w3.org/2005/08/addressing"), "true");
-			header.Append(parameter.ToString(SaveOptions.DisableFormatting));
-		}
-		header.Append("<Security s:mustUnderstand=\"1\" xmlns=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-" +
-			"wss-wssecurity-secext-1.0.xsd\"><UsernameToken><Username>" + WebUtility.HtmlEncode(_username) +
-			"</Username><Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-" +
-			"username-token-profile-1.0#PasswordDigest\">" + digest +
-			"</Password><Nonce EncodingType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-" +
-			"soap-message-security-1.0#Base64Binary\">" + nonce64 + "</Nonce>" +
-			"<Created xmlns=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-" +
-			"1.0.xsd\">" + created + "</Created></UsernameToken></Security>");
-
-		var envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
-			"<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:a=\"http://www.w3.org/2005/08/addressing\">" +
-			$"<s:Header>{header}</s:Header><s:Body>{body}</s:Body></s:Envelope>";
-		var xml = Post(url, envelope, timeout ?? PullWait + TimeSpan.FromSeconds(10));
-		var fault = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Fault");
-		if (fault != null) {
-			var detail = string.Join(" - ", fault.Descendants()
-				.Where(e => e.Name.LocalName is "Text" or "Value" && !e.HasElements)
-				.Select(e => e.Value.Trim()).Where(s => s.Length > 0));
-			throw new InvalidOperationException("SOAP fault: " + (detail.Length > 0 ? detail : "(no detail)"));
-		}
-
-		return xml;
+		var envelope = OnvifSoapClient.Envelope(url, action, body, referenceParameters, _username, _password, _clockOffset);
+		return OnvifSoapClient.ThrowOnFault(Post(url, envelope, timeout ?? PullWait + TimeSpan.FromSeconds(10)));
 	}
 
-
-
 	XDocument Post(string url, string envelope, TimeSpan timeout) {
-		using var request = new HttpRequestMessage(HttpMethod.Post, url);
-		request.Content = new StringContent(envelope, Encoding.UTF8, "application/soap+xml");
 		// The listener's stop aborts the request instead of adding up to the
 		// whole timeout to the wait.
 		using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
 		stop.CancelAfter(timeout);
-		using var response = _http.Send(request, stop.Token);
-		string text;
-		using (var reader = new StreamReader(response.Content.ReadAsStream(stop.Token)))
-			text = reader.ReadToEnd();
-		// A fault arrives with a 500, a short rejection with 400 and no body:
-		// only a real 401 is called out as a login problem.
-		if (response.StatusCode == HttpStatusCode.Unauthorized)
-			throw new InvalidOperationException("The camera refused the login (HTTP 401).");
-		// A body that did not come back cleanly must never be parsed as if it
-		// had; only a real SOAP fault is reported instead.
-		if (!response.IsSuccessStatusCode && text.IndexOf("Fault", StringComparison.Ordinal) < 0)
-			throw new InvalidOperationException($"HTTP {(int)response.StatusCode} {response.ReasonPhrase}");
-		return XDocument.Parse(text);
+		return OnvifSoapClient.Post(_http, url, envelope, stop.Token);
 	}
 
 

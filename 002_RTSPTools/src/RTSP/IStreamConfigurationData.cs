@@ -1,0 +1,6 @@
+namespace RTSP;
+
+/// <summary>What a stream's description says about how to decode it.</summary>
+public interface IStreamConfigurationData
+{
+}

@@ -1,0 +1,63 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Nvr.Tests;
+
+/// <summary>Runs stubs/camera/camera.py (the camera stand-in) on a free port of 127.0.0.1.</summary>
+public sealed class CameraStandIn : IDisposable
+{
+    public const string User = "admin", Password = "secret";
+    private Process? _process;
+    private readonly string _options;
+
+    public CameraStandIn(string options = "--audio")
+    {
+        _options = options;
+        RtspPort = FreePort();
+        Start();
+    }
+
+    public int RtspPort { get; }
+    public string Url(string path = "h264") => $"rtsp://127.0.0.1:{RtspPort}/{path}";
+
+    public static string Root
+    {
+        get
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Nvr.slnx"))) dir = Path.GetDirectoryName(dir)!;
+            return dir;
+        }
+    }
+
+    public void Start()
+    {
+        var info = new ProcessStartInfo("/usr/bin/python3",
+            $"{Path.Combine(Root, "stubs", "camera", "camera.py")} --rtsp-port {RtspPort} --user {User} --password {Password} {_options}")
+        { RedirectStandardOutput = true, RedirectStandardError = true };
+        _process = Process.Start(info)!;
+        var line = _process.StandardOutput.ReadLine();
+        if (line == null || !line.StartsWith("camera stand-in"))
+            throw new InvalidOperationException("The camera stand-in did not start: " + _process.StandardError.ReadToEnd());
+    }
+
+    public void Stop()
+    {
+        if (_process is null) return;
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+        _process = null;
+    }
+
+    public void Dispose() => Stop();
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
