@@ -1,11 +1,12 @@
 #!/usr/bin/python3
-"""Stand-in for an IP camera's RTSP side, for tests and tries on this machine (no real camera here).
+"""Stand-in for an IP camera, for tests and tries on this machine (no real camera here).
 
-Debian's GStreamer RTSP server plays a live, moving test picture at rtsp://127.0.0.1:PORT/h264
-(and /h265), RTP interleaved over TCP with RTCP sender reports, optionally with G.711 A-law audio,
-behind a Basic or Digest login. Run with Debian's python (it has gi):
+RTSP side: Debian's GStreamer RTSP server plays a live, moving test picture at
+rtsp://127.0.0.1:PORT/h264 (and /h265), RTP interleaved over TCP with RTCP sender reports,
+optionally with G.711 A-law audio, behind a Digest (or Basic) login. ONVIF side (onvif.py): SOAP
+over HTTP on --onvif-port, which is also the camera's web page. Run with Debian's python (it has gi):
 
-    /usr/bin/python3 stubs/camera/camera.py --rtsp-port 8554 --user admin --password secret [--audio] [--auth basic]
+    /usr/bin/python3 stubs/camera/camera.py --rtsp-port 8554 --onvif-port 8080 --user admin --password secret [--audio]
 """
 import argparse
 import gi
@@ -14,6 +15,8 @@ gi.require_version("Gst", "1.0")
 gi.require_version("GstRtsp", "1.0")
 gi.require_version("GstRtspServer", "1.0")
 from gi.repository import GLib, Gst, GstRtsp, GstRtspServer  # noqa: E402
+
+import onvif  # noqa: E402
 
 VIDEO = {
     "h264": "x264enc tune=zerolatency speed-preset=ultrafast key-int-max=15 bitrate=512 "
@@ -56,6 +59,18 @@ def rtsp_server(args):
     server.attach(None)
 
 
+def snapshot():
+    """One JPEG of the test picture."""
+    pipeline = Gst.parse_launch("videotestsrc num-buffers=1 pattern=ball ! video/x-raw,width=640,height=360 "
+                                "! jpegenc ! appsink name=out")
+    pipeline.set_state(Gst.State.PLAYING)
+    sample = pipeline.get_by_name("out").emit("pull-sample")
+    buffer = sample.get_buffer()
+    jpeg = buffer.extract_dup(0, buffer.get_size())
+    pipeline.set_state(Gst.State.NULL)
+    return jpeg
+
+
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--rtsp-port", type=int, default=8554)
@@ -63,10 +78,15 @@ def main():
     parser.add_argument("--password", default="secret")
     parser.add_argument("--auth", choices=["digest", "basic"], default="digest")
     parser.add_argument("--audio", action="store_true", help="add G.711 A-law audio")
+    parser.add_argument("--onvif-port", type=int, default=8080)
+    parser.add_argument("--audio-outputs", type=int, default=1, help="ONVIF audio outputs (speakers)")
+    parser.add_argument("--clock-offset", type=int, default=0, help="seconds the camera's clock is off")
     args = parser.parse_args()
     Gst.init(None)
     rtsp_server(args)
-    print(f"camera stand-in: rtsp://127.0.0.1:{args.rtsp_port}/h264 and /h265", flush=True)
+    onvif.serve(args, snapshot())
+    print(f"camera stand-in: rtsp://127.0.0.1:{args.rtsp_port}/h264 and /h265, "
+          f"ONVIF http://127.0.0.1:{args.onvif_port}/onvif/device_service", flush=True)
     GLib.MainLoop().run()
 
 

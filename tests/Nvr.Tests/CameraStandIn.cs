@@ -15,10 +15,20 @@ public sealed class CameraStandIn : IDisposable
     {
         _options = options;
         RtspPort = FreePort();
+        OnvifPort = FreePort();
         Start();
     }
 
     public int RtspPort { get; }
+    /// <summary>The ONVIF service, which is also the camera's web page.</summary>
+    public int OnvifPort { get; }
+
+    /// <summary>A request to the stand-in's control page: /raise?..., /calls.</summary>
+    public string Control(string pathAndQuery)
+    {
+        using var http = new HttpClient();
+        return http.GetStringAsync($"http://127.0.0.1:{OnvifPort}{pathAndQuery}").GetAwaiter().GetResult();
+    }
     public string Url(string path = "h264") => $"rtsp://127.0.0.1:{RtspPort}/{path}";
 
     public static string Root
@@ -34,7 +44,7 @@ public sealed class CameraStandIn : IDisposable
     public void Start()
     {
         var info = new ProcessStartInfo("/usr/bin/python3",
-            $"{Path.Combine(Root, "stubs", "camera", "camera.py")} --rtsp-port {RtspPort} --user {User} --password {Password} {_options}")
+            $"{Path.Combine(Root, "stubs", "camera", "camera.py")} --rtsp-port {RtspPort} --onvif-port {OnvifPort} --user {User} --password {Password} {_options}")
         { RedirectStandardOutput = true, RedirectStandardError = true };
         _process = Process.Start(info)!;
         var line = _process.StandardOutput.ReadLine();
