@@ -145,7 +145,7 @@ public sealed class NvrMotionAnalyzer : IDisposable
             }
             // A decoder is only created on a key frame. Frames before one are dropped, because
             // they refer to pictures it never had.
-            decoder ??= delivery.Frame.IsKeyFrame ? new MotionDecoder(CodecOf(delivery, subscription.Session.Codec.ToString()), sizeLimit: 160) : null;
+            decoder ??= delivery.Frame.IsKeyFrame ? new MotionDecoder(CodecOf(delivery, subscription.Session.Codec.ToString()), targetWidth: 160) : null;
             if (decoder is null)
                 continue;
             // The parameter sets before every picture, because that is how they have to be for an Annex B decoder to get going from what came out of MP4.

@@ -325,10 +325,10 @@ public sealed partial class NvrServer : IDisposable
                 // failure.
                 if (frame is null) return false;
 
-                if (frame.Value.type != (byte)MessageType.Json)
+                if (frame.Value.Kind != Protocol.KindJson)
                     return Refuse("first message was not a login");
 
-                request = JsonSerializer.Deserialize<LoginRequest>(frame.Value.payload, Protocol.Json);
+                request = JsonSerializer.Deserialize<LoginRequest>(frame.Value.Payload, Protocol.Json);
             }
             catch (InvalidDataException) { return Refuse("oversized first message"); }
             catch (IOException) { return Refuse("no login in time"); }
@@ -356,7 +356,7 @@ public sealed partial class NvrServer : IDisposable
                 // success it binds this connection to the token's session, which is released when
                 // the connection ends.
                 var check = _server._tokens.Use(request.Token!, request.User, user, out _session);
-                if (check != SessionTokens.Check.Ok)
+                if (check != SessionTokens.Check.Valid)
                 {
                     // Only unknown tokens count toward a lockout, keyed on the name and token. An
                     // expired token is merely asked to log in again.
@@ -439,12 +439,12 @@ public sealed partial class NvrServer : IDisposable
 
             while (true)
             {
-                var frame = Protocol.ReadFrame(_tls!);
+                var frame = Protocol.ReadFrame(_tls!, Protocol.MaxJsonFrame);
                 if (frame is null) return;
                 // Non-JSON frames from the client are ignored.
-                if (frame.Value.type != (byte)MessageType.Json) continue;
+                if (frame.Value.Kind != Protocol.KindJson) continue;
 
-                using var doc = JsonDocument.Parse(frame.Value.payload);
+                using var doc = JsonDocument.Parse(frame.Value.Payload);
                 var type = Protocol.TypeOf(doc);
 
                 // What the client is allowed to do is what the configuration says now, not what
@@ -575,7 +575,7 @@ public sealed partial class NvrServer : IDisposable
                 // The list is sent with version 1 and no cameras, flagged with the required
                 // change.
                 Send(new CameraListMessage("cameras", 1, _server._config.Name,
-                    _user.Name, Array.Empty<CameraInfo>(), passwordChangeRequired: true, _user.EffectiveRole));
+                    _user.Name, Array.Empty<CameraInfo>(), PasswordChangeRequired: true, _user.EffectiveRole));
                 return;
             }
 
@@ -609,12 +609,12 @@ public sealed partial class NvrServer : IDisposable
             if (first && _listStamp == stamp)
             {
                 Send(new CameraListMessage("cameras", 1, _server._config.Name, _user.Name,
-                    Array.Empty<CameraInfo>(), passwordChangeRequired: false, _user.EffectiveRole, token, stamp, unchanged: true));
+                    Array.Empty<CameraInfo>(), PasswordChangeRequired: false, _user.EffectiveRole, token, stamp, Unchanged: true));
                 return;
             }
 
             Send(new CameraListMessage("cameras", 1, _server._config.Name, _user.Name,
-                cameras, passwordChangeRequired: false, _user.EffectiveRole, token, stamp));
+                cameras, PasswordChangeRequired: false, _user.EffectiveRole, token, stamp));
         }
 
         /// <summary>

@@ -143,7 +143,7 @@ public sealed class RecordedFile : IDisposable
 				byte[] frame = Codec == "MPEG4"
 					? (keyframe && _mpeg4Config.Length > 0 ? [.. _mpeg4Config, .. payload] : payload)
 					: ToAnnexB(payload);
-				fragment.Add(new RecordedMedia(time90k, false, keyframe, frame));
+				fragment.Add(new RecordedMedia(time90k, false, keyframe, frame, 0));
 			}
 			// The samples read before an abort are still handed over, then reading stops.
 			yield return fragment;

@@ -265,7 +265,7 @@ public sealed class StorageKeeper : IDisposable
             // Only the camera id is captured here; the query is re-run each round because every
             // round removes what the last one returned.
             var (n, bytes) = DeleteAll(() => _journal.EndedBefore(cutoff, 200, id), roots);
-            var events = _journal.RemoveEventsEndedBefore(cutoff, cameraId: id);
+            var events = _journal.RemoveEventsEndedBefore(cutoff, camera: id);
             if (n > 0 || events > 0)
                 _log.LogInformation("Storage: {Camera}: deleted {Count} recording(s), {Size}, and {Events} event(s) older than {Days} day(s) (Delete video after{Own})",
                     name, n, NvrManagement.Size(bytes), events, all, own ? ", the camera's own setting" : "");
@@ -278,7 +278,7 @@ public sealed class StorageKeeper : IDisposable
             // since been removed.
             var known = cameras.Select(c => c.Id).ToList();
             var (n, bytes) = DeleteAll(() => _journal.EndedBefore(cutoff, 200, null, known), roots);
-            var events = _journal.RemoveEventsEndedBefore(cutoff, knownCameras: known);
+            var events = _journal.RemoveEventsEndedBefore(cutoff, except: known);
             if (n > 0 || events > 0)
                 _log.LogInformation("Storage: deleted {Count} recording(s), {Size}, and {Events} event(s) of cameras no longer set up, older than {Days} day(s) (Delete video after)",
                     n, NvrManagement.Size(bytes), events, allDays);

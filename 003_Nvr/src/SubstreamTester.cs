@@ -195,6 +195,21 @@ internal sealed partial class SubstreamTester {
         stream.KeepConnected = keepSlow && slow;
     }
 
+    private void Save()
+    {
+        try
+        {
+            string json;
+            lock (_results) json = JsonSerializer.Serialize(_results);
+            File.WriteAllText(_path, json);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Not saved means tested again after a restart, nothing worse.
+            _log.LogWarning("{File} could not be written: {Message}", FileName, ex.Message);
+        }
+    }
+
     private Dictionary<string, Result> Load()
     {
         try

@@ -1,0 +1,277 @@
+using Microsoft.Extensions.Logging;
+
+namespace Nvr;
+
+/// <summary>
+/// Owns the running cameras: makes a <see cref="Camera"/> and its <see cref="ProfileStream"/>s for
+/// each configured camera the licence allows, keeps the recorded streams connected, and once a
+/// second works out each camera's schedule slot and has every stream record, rotate or stop by it.
+/// </summary>
+public sealed class CameraManager : IDisposable
+{
+    /// <summary>Under the 3 s that an event is held open per pass (CameraAlarms relies on ticks more often than that).</summary>
+    private static readonly TimeSpan PollEvery = TimeSpan.FromSeconds(1);
+    /// <summary>How long a camera found reachable counts as online while no stream of it is connected.</summary>
+    private static readonly TimeSpan ReachableFor = TimeSpan.FromSeconds(60);
+
+    private readonly NvrConfig _config;
+    private readonly ILoggerFactory _loggers;
+    private readonly ILogger _log;
+    private readonly object _reconcileLock = new();
+    private readonly CancellationTokenSource _stop = new();
+    private readonly AutoResetEvent _wake = new(false);
+    private List<Camera> _cameras = [];
+    private Thread? _poll;
+
+    public CameraManager(NvrConfig config, ILoggerFactory loggers)
+    {
+        _config = config;
+        _loggers = loggers;
+        _log = loggers.CreateLogger<CameraManager>();
+    }
+
+    public NvrJournal? Journal { get; set; }
+    public StorageKeeper? Storage { get; set; }
+    public EmailSender? Email { get; set; }
+    public NvrLicensing? Licensing { get; set; }
+
+    /// <summary>The running cameras, in the configuration's order. The list is replaced, never changed.</summary>
+    public IReadOnlyList<Camera> Cameras => Volatile.Read(ref _cameras);
+
+    /// <summary>The camera with this id (any case), or null.</summary>
+    public Camera? Find(string? id)
+        => id is null ? null : Cameras.FirstOrDefault(c => string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>A message as one line: its first line, trimmed.</summary>
+    public static string OneLine(string text) => (text ?? "").Trim().Split('\n')[0].Trim();
+
+    public void Start()
+    {
+        // A licence installed or removed changes how many cameras may run.
+        if (Licensing is not null) Licensing.Changed += Reconcile;
+        Reconcile();
+        new SubstreamTester(this, _config, _loggers, _stop.Token).Start();
+        new Thread(IndexRecordings) { IsBackground = true, Name = "Journal index" }.Start();
+        _poll = new Thread(Poll) { IsBackground = true, Name = "Cameras" };
+        _poll.Start();
+    }
+
+    /// <summary>
+    /// Brings the running cameras in line with the configuration and the licence: a camera added is
+    /// started, one removed is stopped, and one whose settings object was replaced (a saved change)
+    /// is stopped and started again as it is now configured.
+    /// </summary>
+    public void Reconcile()
+    {
+        lock (_reconcileLock)
+        {
+            if (_stop.IsCancellationRequested) return;
+            List<CameraConfig> configured;
+            lock (_config.Sync) configured = _config.Cameras.ToList();
+            var allowed = Licensing?.CamerasAllowed ?? NvrLicensing.BuiltInCameras;
+            var running = Cameras;
+            var next = new List<Camera>();
+            var enabled = 0;
+            foreach (var config in configured)
+            {
+                // Cameras count against the licence in the configuration's order.
+                var licensed = config.Enabled && ++enabled <= allowed;
+                var same = running.FirstOrDefault(c => ReferenceEquals(c.Config, config) && c.Profiles.Count > 0 == (licensed && config.Profiles.Count > 0));
+                next.Add(same ?? StartCamera(config, licensed, allowed));
+            }
+            Volatile.Write(ref _cameras, next);
+            foreach (var gone in running.Where(c => !next.Contains(c)))
+                StopCamera(gone);
+        }
+        _wake.Set();
+    }
+
+    private Camera StartCamera(CameraConfig config, bool licensed, int allowed)
+    {
+        var camera = new Camera(config);
+        if (!config.Enabled)
+        {
+            camera.Status = "Disabled";
+            return camera;
+        }
+        if (!licensed)
+        {
+            camera.Status = $"Not licensed: this NVR may run {allowed} camera(s)";
+            _log.LogWarning("{Camera} is not started: the license allows {Allowed} camera(s)", camera.Name, allowed);
+            return camera;
+        }
+        var segment = TimeSpan.FromMinutes(Math.Max(1, _config.Storage.SegmentMinutes));
+        List<ProfileSettings> settings;
+        lock (_config.Sync) settings = config.Profiles.ToList();
+        var profiles = settings.Select((p, i) => new ProfileStream(camera, p, isMain: i == 0, RecordingsRoot, segment, _loggers, Journal, Storage)
+        {
+            // A stream that connects may not be what its settings say: the poll asks it soon.
+            ConnectedForProfileCheck = () =>
+            {
+                camera.NextProfileCheckUtc = DateTime.UtcNow + TimeSpan.FromSeconds(5);
+                camera.ProfileCheckWanted = true;
+            }
+        }).ToList();
+        camera.SetProfiles(profiles);
+        if (profiles.Count == 0) camera.Status = "No profiles";
+        foreach (var profile in profiles.Where(p => p.Records))
+            profile.StartPinned();
+        return camera;
+    }
+
+    /// <summary>Where a new recording goes: a volume with room, or null when none has.</summary>
+    private string? RecordingsRoot()
+        => Storage is { } storage ? storage.RootForNewFile() : _config.Resolve(_config.Storage.RecordingsPath);
+
+    private void StopCamera(Camera camera)
+    {
+        camera.Stop.Cancel();
+        foreach (var profile in camera.Profiles)
+        {
+            try { profile.Dispose(); }
+            catch (Exception ex) { _log.LogWarning(ex, "{Camera}/{Profile} did not close cleanly", camera.Name, profile.Name); }
+        }
+        camera.SetProfiles([]);
+    }
+
+    private void Poll()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            foreach (var camera in Cameras)
+            {
+                if (camera.Profiles.Count == 0) continue;
+                try { Maintain(camera); }
+                catch (Exception ex) { _log.LogError(ex, "{Camera}: the recording pass failed", camera.Name); }
+            }
+            WaitHandle.WaitAny([_wake, _stop.Token.WaitHandle], PollEvery);
+        }
+    }
+
+    private void Maintain(Camera camera)
+    {
+        RecordingSchedule schedule;
+        TimeSpan pre, post;
+        lock (_config.Sync)
+        {
+            schedule = _config.ScheduleFor(camera.Config);
+            pre = TimeSpan.FromSeconds(Math.Clamp(camera.Config.Motion.PreMotionSeconds, 0, 120));
+            post = TimeSpan.FromSeconds(Math.Clamp(camera.Config.Motion.PostMotionSeconds, 0, 3600));
+        }
+        var mode = SlotOf(schedule, DateTime.Now);
+        camera.ScheduleModeNow = mode;
+        var nowUtc = DateTime.UtcNow;
+        var plan = new RecordingPlan(mode, schedule.Name, pre, post, camera.EventActiveUntilUtc);
+        foreach (var profile in camera.Profiles)
+            profile.Maintain(nowUtc, plan);
+
+        if (!camera.Profiles.Any(p => p.Connected))
+            CheckReachable(camera);
+        camera.Status = camera.StreamDown is { } down ? down
+            : !camera.Online ? CameraStates.Offline
+            : nowUtc < camera.EventActiveUntilUtc + post && mode == 'E' ? CameraStates.Motion
+            : camera.Recording ? CameraStates.Scheduled
+            : CameraStates.Idle;
+        if (camera.ProfileCheckWanted && nowUtc >= camera.NextProfileCheckUtc)
+            CheckProfiles(camera);
+    }
+
+    /// <summary>The schedule's slot for a local time: day by DayOfWeek (Sunday first), then the half hour.
+    /// A schedule too short for it is off.</summary>
+    internal static char SlotOf(RecordingSchedule schedule, DateTime local)
+    {
+        var day = (int)local.DayOfWeek;
+        var slot = local.Hour * 2 + local.Minute / 30;
+        return day < schedule.Days.Count && slot < schedule.Days[day].Length ? schedule.Days[day][slot] : '-';
+    }
+
+    /// <summary>A camera none of whose streams is connected is online while its ports answer.</summary>
+    private void CheckReachable(Camera camera)
+    {
+        if (camera.Online) return;
+        var config = camera.Config;
+        foreach (var port in new[] { config.RtspPort, config.OnvifPort })
+        {
+            try
+            {
+                using var tcp = new System.Net.Sockets.TcpClient();
+                if (tcp.ConnectAsync(config.Address, port).Wait(TimeSpan.FromSeconds(2)))
+                {
+                    camera.MarkReachable(true, ReachableFor);
+                    return;
+                }
+            }
+            catch (Exception ex) when (ex is AggregateException or System.Net.Sockets.SocketException or ArgumentException) { }
+        }
+        camera.MarkReachable(false, TimeSpan.Zero);
+    }
+
+    /// <summary>Takes what the camera really streams (size, encoding, audio) into the profile settings.</summary>
+    private void CheckProfiles(Camera camera)
+    {
+        camera.ProfileCheckWanted = false;
+        camera.LastProfileCheckUtc = DateTime.UtcNow;
+        camera.NextProfileCheckUtc = DateTime.MaxValue;
+        camera.PendingProfileChange = null;
+        var changed = false;
+        lock (_config.Sync)
+        {
+            foreach (var profile in camera.Profiles)
+            {
+                var settings = profile.Profile;
+                if (profile.ActualStream is { } actual && (actual.Width, actual.Height) != (settings.Width, settings.Height)
+                    | (actual.Encoding.Length > 0 && actual.Encoding != settings.Encoding))
+                {
+                    _log.LogInformation("{Camera}/{Profile}: the camera streams {Width}x{Height} {Encoding}",
+                        camera.Name, profile.Name, actual.Width, actual.Height, actual.Encoding);
+                    (settings.Width, settings.Height) = (actual.Width, actual.Height);
+                    if (actual.Encoding.Length > 0) settings.Encoding = actual.Encoding;
+                    changed = true;
+                }
+                if (profile.OfferedAudio is { } audio && audio.FirstOrDefault()?.Codec is var codec && codec != settings.AudioCodec)
+                {
+                    settings.AudioCodec = codec;
+                    changed = true;
+                }
+            }
+            if (changed) _config.Save();
+        }
+    }
+
+    /// <summary>Adds recordings the journal does not know of, from every folder recordings were written to.</summary>
+    private void IndexRecordings()
+    {
+        if (Journal is null) return;
+        List<string> roots;
+        lock (_config.Sync)
+            roots = _config.Storage.Volumes.Select(v => v.Path).Concat(_config.Storage.PreviousPaths)
+                .Append(_config.Storage.RecordingsPath).Select(_config.Resolve).Distinct().ToList();
+        foreach (var root in roots)
+        {
+            try
+            {
+                var added = Journal.IndexFolder(root, CameraOf, () => _stop.IsCancellationRequested);
+                if (added > 0) _log.LogInformation("Journal: {Count} recording(s) found in {Root}", added, root);
+            }
+            catch (Exception ex) { _log.LogWarning(ex, "Journal: {Root} could not be indexed", root); }
+        }
+    }
+
+    /// <summary>The camera id a recording folder was named from, or the folder name itself.</summary>
+    private string CameraOf(string folder)
+    {
+        lock (_config.Sync)
+            return _config.Cameras.FirstOrDefault(c => ProfileStream.SafeName(c.Id) == folder)?.Id ?? folder;
+    }
+
+    public void Dispose()
+    {
+        lock (_reconcileLock) _stop.Cancel();
+        if (Licensing is not null) Licensing.Changed -= Reconcile;
+        _poll?.Join(TimeSpan.FromSeconds(10));
+        var cameras = Cameras;
+        Volatile.Write(ref _cameras, []);
+        foreach (var camera in cameras)
+            StopCamera(camera);
+    }
+}
