@@ -96,6 +96,16 @@ public class OnvifTests : IClassFixture<OnvifTests.Camera>
     }
 
     [Fact]
+    public void AlarmTopics_AreListedWithTheirItems()
+    {
+        var topics = Nvr.CameraAlarms.ReadTopics("127.0.0.1", _camera.OnvifPort, CameraStandIn.User, CameraStandIn.Password);
+        var motion = Assert.Single(topics, t => t.Topic == "tns1:RuleEngine/CellMotionDetector/Motion");
+        Assert.Equal(["VideoSourceConfigurationToken"], motion.SourceItems);
+        Assert.Equal(["IsMotion"], motion.DataItems);
+        Assert.Contains(topics, t => t.Topic == "tns1:Device/Trigger/DigitalInput");
+    }
+
+    [Fact]
     public void WrongPassword_IsRefusedWithTheCamerasAnswer()
     {
         var refused = Assert.Throws<InvalidOperationException>(() => Open("wrong"));
