@@ -29,7 +29,8 @@ public sealed class RTSPClient
     private string _username, _password;
     private MEDIA_REQUEST _media;
     private TcpClient _tcp;
-    private Stream _stream;
+    private NetworkStream _stream;   // requests are written here, from whichever thread sends them
+    private Stream _reader;          // and everything is read here, on the client's thread
     private Thread _thread;
     private Timer _keepAlive;
     private volatile bool _stopped;
@@ -103,8 +104,10 @@ public sealed class RTSPClient
             _tcp = new TcpClient { NoDelay = true };
             if (!_tcp.ConnectAsync(_url.Host, _url.Port > 0 ? _url.Port : 554).Wait(ConnectTimeout))
                 throw new TimeoutException($"{_url.Host} did not answer within {ConnectTimeout.TotalSeconds:0} s.");
+            if (_stopped) { Close(); return; }
             _tcp.ReceiveTimeout = _tcp.SendTimeout = (int)ConnectTimeout.TotalMilliseconds;
-            _stream = new BufferedStream(_tcp.GetStream());
+            _stream = _tcp.GetStream();
+            _reader = new BufferedStream(_stream);
 
             var options = Request("OPTIONS", _requestUrl);
             _getParameter = options.Header("public").Contains("GET_PARAMETER", StringComparison.OrdinalIgnoreCase);
@@ -122,9 +125,9 @@ public sealed class RTSPClient
         {
             Fail(refused.Reason, refused.Message, refused.Retryable, refused);
         }
-        catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or AggregateException
-                                       or ObjectDisposedException or InvalidDataException)
+        catch (Exception ex)
         {
+            // Whatever ends the connection is the session's to retry; this thread must not end the process.
             var inner = ex is AggregateException { InnerException: { } e } ? e : ex;
             Fail(DisconnectReason.ConnectFailed, $"{_url.Host}: {inner.Message}", true, inner);
         }
@@ -246,7 +249,7 @@ public sealed class RTSPClient
 
     private void Close()
     {
-        try { _stream?.Dispose(); } catch (Exception) { /* already broken */ }
+        try { _reader?.Dispose(); } catch (Exception) { /* already broken */ }
         try { _tcp?.Dispose(); } catch (Exception) { /* already broken */ }
     }
 
@@ -283,7 +286,6 @@ public sealed class RTSPClient
             text.Append(headers).Append("\r\n");
             var bytes = Encoding.ASCII.GetBytes(text.ToString());
             _stream.Write(bytes, 0, bytes.Length);
-            _stream.Flush();
             return cseq;
         }
     }
@@ -315,7 +317,7 @@ public sealed class RTSPClient
     {
         while (true)
         {
-            var first = _stream.ReadByte();
+            var first = _reader.ReadByte();
             if (first < 0) throw new IOException("The camera closed the connection.");
             if (first == '$')
             {
@@ -324,7 +326,7 @@ public sealed class RTSPClient
                 Interleaved(head[0], payload);
                 continue;
             }
-            var reply = RtspReply.Read(_stream, (byte)first);
+            var reply = RtspReply.Read(_reader, (byte)first);
             if (cseq == null || reply.CSeq == cseq) return reply;
         }
     }
@@ -332,7 +334,7 @@ public sealed class RTSPClient
     private byte[] ReadExactly(int count)
     {
         var data = new byte[count];
-        _stream.ReadExactly(data, 0, count);
+        _reader.ReadExactly(data, 0, count);
         return data;
     }
 
