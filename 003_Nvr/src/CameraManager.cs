@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using RTSPTools.Onvif;
 
 namespace Nvr;
 
@@ -6,6 +7,8 @@ namespace Nvr;
 /// Owns the running cameras: makes a <see cref="Camera"/> and its <see cref="ProfileStream"/>s for
 /// each configured camera the licence allows, keeps the recorded streams connected, and once a
 /// second works out each camera's schedule slot and has every stream record, rotate or stop by it.
+/// Events - the camera's own (ONVIF), motion found here, alarm rules - hold a camera's event window
+/// open, which is what recording on events follows.
 /// </summary>
 public sealed class CameraManager : IDisposable
 {
@@ -13,6 +16,8 @@ public sealed class CameraManager : IDisposable
     private static readonly TimeSpan PollEvery = TimeSpan.FromSeconds(1);
     /// <summary>How long a camera found reachable counts as online while no stream of it is connected.</summary>
     private static readonly TimeSpan ReachableFor = TimeSpan.FromSeconds(60);
+    /// <summary>How long one report of motion holds the event open; ongoing motion renews it every pass.</summary>
+    private static readonly TimeSpan EventHold = TimeSpan.FromSeconds(3);
 
     private readonly NvrConfig _config;
     private readonly ILoggerFactory _loggers;
@@ -116,7 +121,114 @@ public sealed class CameraManager : IDisposable
         if (profiles.Count == 0) camera.Status = "No profiles";
         foreach (var profile in profiles.Where(p => p.Records))
             profile.StartPinned();
+
+        string source;
+        lock (_config.Sync) source = config.Motion.Source;
+        camera.UsesCameraMotion = source == MotionSources.Camera;
+        camera.Alarms.AlarmStarted = (rule, text) =>
+        {
+            if (rule.Email) Email?.AlarmOn(camera.Id, camera.Name, rule, text);
+        };
+        if (source == MotionSources.Server && camera.MainProfile is { } main)
+        {
+            camera.NvrMotion = new NvrMotionAnalyzer(main, () => ServerMotionSettings(camera), on => OnMotion(camera, on, MotionSources.Server),
+                _loggers.CreateLogger("Nvr.Camera." + camera.Id + ".Motion"));
+            camera.NvrMotion.Start();
+        }
         return camera;
+    }
+
+    private NvrMotionSettings ServerMotionSettings(Camera camera)
+    {
+        lock (_config.Sync)
+        {
+            var m = camera.Config.Motion;
+            return new NvrMotionSettings(m.Sensitivity, m.MinimumAreaPercent, m.Cells ?? [], m.Columns, m.Rows);
+        }
+    }
+
+    /// <summary>Every event the camera sends goes to its alarm rules; a motion topic is also its motion.</summary>
+    private void OnEvent(Camera camera, OnvifEvent e)
+    {
+        List<AlarmRule> rules;
+        lock (_config.Sync) rules = camera.Config.Alarms.ToList();
+        camera.Alarms.Handle(e, rules, camera, Journal, _log);
+        if (camera.UsesCameraMotion && CameraAlarms.TopicKey(e.Topic).Contains("Motion", StringComparison.OrdinalIgnoreCase)
+            && CameraAlarms.StateOf(e) is { } state)
+            OnMotion(camera, state.On, MotionSources.Camera);
+    }
+
+    /// <summary>
+    /// Motion starting opens a journal "motion" event and holds the camera's event window; motion
+    /// stopping arms the end, which the poll carries out once it has lasted <see cref="CameraAlarms.Grace"/>.
+    /// </summary>
+    private void OnMotion(Camera camera, bool on, string source)
+    {
+        lock (camera.MotionSync)
+        {
+            if (source == MotionSources.Camera && !camera.SetCameraMotion(on)) return;
+            if (on)
+            {
+                camera.MotionOffSinceTicks = 0;
+                if (camera.MotionEventId == 0)
+                {
+                    camera.MotionEventId = Journal?.EventStarted(camera.Id, EventKinds.Motion, source, "Motion", DateTime.UtcNow) ?? 0;
+                    _log.LogInformation("{Camera}: motion ({Source})", camera.Name, source);
+                }
+                camera.ReportEvent(EventHold);
+            }
+            else if (camera.MotionOffSinceTicks == 0)
+                camera.MotionOffSinceTicks = DateTime.UtcNow.Ticks;
+        }
+    }
+
+    /// <summary>Per pass: ages the alarm rules, keeps an ongoing motion event open, and ends one
+    /// whose off has lasted the grace.</summary>
+    private void TickEvents(Camera camera)
+    {
+        List<AlarmRule> rules;
+        bool listen;
+        lock (_config.Sync)
+        {
+            rules = camera.Config.Alarms.ToList();
+            listen = camera.UsesCameraMotion || rules.Any(r => r.Enabled) || DateTime.UtcNow.Ticks < camera.WatchEventsUntilTicks;
+        }
+        camera.Alarms.Tick(rules, camera, Journal, _log);
+        lock (camera.MotionSync)
+        {
+            var moving = camera.UsesCameraMotion ? camera.MotionActive : camera.NvrMotion?.Motion ?? false;
+            if (moving)
+                camera.ReportEvent(EventHold);
+            else if (camera.MotionOffSinceTicks != 0 && DateTime.UtcNow.Ticks - camera.MotionOffSinceTicks >= CameraAlarms.Grace.Ticks)
+                EndMotion(camera);
+        }
+
+        // The camera's events are listened to while anything uses them.
+        if (listen && camera.MotionListener is null)
+        {
+            var config = camera.Config;
+            var listener = new OnvifEventListener(config.Address, (ushort)Math.Clamp(config.OnvifPort, 1, 65535), config.Username,
+                config.Password, _loggers.CreateLogger("Nvr.Camera." + camera.Id + ".Events"));
+            listener.EventReceived += e => OnEvent(camera, e);
+            camera.MotionListener = listener;
+            listener.Start();
+        }
+        else if (!listen && camera.MotionListener is { } unused)
+        {
+            camera.MotionListener = null;
+            unused.Dispose();
+        }
+    }
+
+    /// <summary>Ends the open motion event, at the moment its off was first seen (or now). Callers hold MotionSync.</summary>
+    private void EndMotion(Camera camera)
+    {
+        var at = camera.MotionOffSinceTicks != 0 ? new DateTime(camera.MotionOffSinceTicks, DateTimeKind.Utc) : DateTime.UtcNow;
+        if (camera.MotionEventId != 0) Journal?.EventEnded(camera.MotionEventId, at);
+        if (camera.MotionEventId != 0 || camera.MotionOffSinceTicks != 0)
+            _log.LogInformation("{Camera}: motion over", camera.Name);
+        camera.MotionEventId = 0;
+        camera.MotionOffSinceTicks = 0;
     }
 
     /// <summary>Where a new recording goes: a volume with room, or null when none has.</summary>
@@ -126,6 +238,11 @@ public sealed class CameraManager : IDisposable
     private void StopCamera(Camera camera)
     {
         camera.Stop.Cancel();
+        camera.MotionListener?.Dispose();
+        camera.MotionListener = null;
+        camera.NvrMotion?.Dispose();
+        camera.Alarms.EndAll(camera, Journal, _log);
+        lock (camera.MotionSync) EndMotion(camera);
         foreach (var profile in camera.Profiles)
         {
             try { profile.Dispose(); }
@@ -158,6 +275,7 @@ public sealed class CameraManager : IDisposable
             pre = TimeSpan.FromSeconds(Math.Clamp(camera.Config.Motion.PreMotionSeconds, 0, 120));
             post = TimeSpan.FromSeconds(Math.Clamp(camera.Config.Motion.PostMotionSeconds, 0, 3600));
         }
+        TickEvents(camera);
         var mode = SlotOf(schedule, DateTime.Now);
         camera.ScheduleModeNow = mode;
         var nowUtc = DateTime.UtcNow;
@@ -172,6 +290,8 @@ public sealed class CameraManager : IDisposable
             : nowUtc < camera.EventActiveUntilUtc + post && mode == 'E' ? CameraStates.Motion
             : camera.Recording ? CameraStates.Scheduled
             : CameraStates.Idle;
+        if (camera.NvrMotion is { State: not ("Starting" or "Watching") and var state })
+            camera.Status += " - motion detection on the NVR: " + state;
         if (camera.ProfileCheckWanted && nowUtc >= camera.NextProfileCheckUtc)
             CheckProfiles(camera);
     }

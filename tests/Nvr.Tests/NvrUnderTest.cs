@@ -8,11 +8,14 @@ namespace Nvr.Tests;
 /// two cameras on the camera stand-in: "standin" recorded always (main /h264, live sub /h265), and
 /// "quiet" recorded on events only.
 /// </summary>
-public sealed class NvrUnderTest : IDisposable
+public class NvrUnderTest : IDisposable
 {
     public const string Viewer = "ann", ViewerPassword = "viewer-pass";
 
-    public NvrUnderTest()
+    public NvrUnderTest() : this(null) { }
+
+    /// <param name="configure">Changes to the configuration before the NVR starts.</param>
+    protected NvrUnderTest(Action<NvrConfig>? configure)
     {
         Camera = new CameraStandIn("--audio");
         Directory = System.IO.Directory.CreateTempSubdirectory("nvr").FullName;
@@ -25,6 +28,7 @@ public sealed class NvrUnderTest : IDisposable
         config.Cameras.Add(CameraConfig("standin", "always", new ProfileSettings { Name = "sub", Uri = "/h265", Live = true }));
         config.Cameras.Add(CameraConfig("quiet", "motion"));
         config.Users.Add(new UserAccount { Name = Viewer, PasswordHash = PasswordHasher.Hash(ViewerPassword), Cameras = ["*"] });
+        configure?.Invoke(config);
         config.Save();
         Host = new NvrHost(NvrConfig.Load(Directory), NullLoggerFactory.Instance);
         Host.Start();

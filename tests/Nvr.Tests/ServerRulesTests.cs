@@ -90,3 +90,39 @@ public class ServerRulesTests
         Assert.Equal("ann", client.User);
     }
 }
+
+/// <summary>The alarm rules' timing, which recording on events rests on.</summary>
+public class AlarmRulesTests
+{
+    [Fact]
+    public void Alarms_PulsesAgeOut_AndStatesEndOnlyAfterTheGrace()
+    {
+        var camera = new Camera(new CameraConfig { Id = "c" });
+        var alarms = new CameraAlarms();
+        var log = Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+        List<AlarmRule> rules =
+        [
+            new() { Id = "line", Name = "Line", Topic = "tns1:RuleEngine/LineDetector/Crossed" },
+            new() { Id = "door", Name = "Door", Topic = "tns1:Device/Trigger/DigitalInput", Record = false },
+        ];
+        RTSPTools.Onvif.OnvifEvent Event(string topic, string? state = null) => new(topic, DateTime.UtcNow, "Changed",
+            new Dictionary<string, string>(), state is null ? new Dictionary<string, string>() : new() { ["LogicalState"] = state });
+
+        alarms.Handle(Event("tns1:RuleEngine/LineDetector/Crossed"), rules, camera, null, log);
+        alarms.Handle(Event("tns1:Device/Trigger/DigitalInput", "true"), rules, camera, null, log);
+        Assert.Equal(["Door", "Line"], alarms.ActiveNames.Order());
+        Assert.True(alarms.RecordingAlarmOn);   // the pulse rule records (Record defaults to true), the door rule does not
+
+        alarms.Handle(Event("tns1:Device/Trigger/DigitalInput", "false"), rules, camera, null, log);
+        alarms.Tick(rules, camera, null, log);
+        Assert.Contains("Door", alarms.ActiveNames);   // an off lasts the grace before the run ends
+        alarms.Tick(rules, camera, null, log, grace: TimeSpan.Zero);
+        Assert.Equal(["Line"], alarms.ActiveNames);
+
+        Thread.Sleep(CameraAlarms.PulseLength + TimeSpan.FromMilliseconds(200));
+        alarms.Tick(rules, camera, null, log, grace: TimeSpan.Zero);   // the pulse has aged out: its end is armed
+        alarms.Tick(rules, camera, null, log, grace: TimeSpan.Zero);
+        Assert.Empty(alarms.ActiveNames);
+        Assert.False(alarms.RecordingAlarmOn);
+    }
+}
