@@ -206,8 +206,22 @@ class Handler(BaseHTTPRequestHandler):
 
     # --- media ---
     def op_GetProfiles(self, _):
-        return ('<trt:GetProfilesResponse><trt:Profiles token="main"><tt:Name>main</tt:Name></trt:Profiles>'
-                '<trt:Profiles token="sub"><tt:Name>sub</tt:Name></trt:Profiles></trt:GetProfilesResponse>')
+        profiles = ""
+        for token, encoding, ptz in (("main", "H264", True), ("sub", "H265", False)):
+            profiles += (f'<trt:Profiles token="{token}"><tt:Name>{token}</tt:Name><tt:VideoEncoderConfiguration>'
+                         f'<tt:Encoding>{encoding}</tt:Encoding><tt:Resolution><tt:Width>640</tt:Width><tt:Height>360</tt:Height>'
+                         '</tt:Resolution><tt:RateControl><tt:FrameRateLimit>15</tt:FrameRateLimit></tt:RateControl>'
+                         '</tt:VideoEncoderConfiguration>'
+                         + ('<tt:PTZConfiguration token="ptz0"><tt:NodeToken>node0</tt:NodeToken></tt:PTZConfiguration>' if ptz else "")
+                         + "</trt:Profiles>")
+        return f"<trt:GetProfilesResponse>{profiles}</trt:GetProfilesResponse>"
+
+    def op_GetStreamUri(self, operation):
+        path = {"main": "h264", "sub": "h265"}.get(text(operation, "ProfileToken"))
+        if path is None:
+            raise Fault("ter:NoProfile", "No such profile")
+        return (f"<trt:GetStreamUriResponse><trt:MediaUri><tt:Uri>rtsp://127.0.0.1:{self.camera.args.rtsp_port}/{path}"
+                "</tt:Uri></trt:MediaUri></trt:GetStreamUriResponse>")
 
     def op_GetSnapshotUri(self, _):
         return (f"<trt:GetSnapshotUriResponse><trt:MediaUri><tt:Uri>{self.base()}/snapshot.jpg</tt:Uri>"
@@ -330,6 +344,12 @@ class Handler(BaseHTTPRequestHandler):
         return "<wsnt:UnsubscribeResponse/>"
 
     # --- PTZ: each call is recorded for /calls ---
+    def op_GetNodes(self, _):
+        return ('<tptz:GetNodesResponse><tptz:PTZNode token="node0"><tt:SupportedPTZSpaces>'
+                "<tt:ContinuousPanTiltVelocitySpace/><tt:ContinuousZoomVelocitySpace/></tt:SupportedPTZSpaces>"
+                "<tt:MaximumNumberOfPresets>8</tt:MaximumNumberOfPresets><tt:HomeSupported>true</tt:HomeSupported>"
+                "</tptz:PTZNode></tptz:GetNodesResponse>")
+
     def ptz(self, operation, *details):
         with self.camera.lock:
             self.camera.calls.append(" ".join([local(operation.tag), *details]))

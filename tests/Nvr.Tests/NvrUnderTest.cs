@@ -48,6 +48,15 @@ public class NvrUnderTest : IDisposable
     public NvrHost Host { get; }
     public int Port => Host.Server!.Port;
 
+    /// <summary>Adds an account with the password "pw-NAME", once, to the running NVR.</summary>
+    public void AddUser(string name, string role = "viewer", bool ptz = true)
+    {
+        lock (Host.Config.Sync)
+            if (Host.Config.FindUser(name) is null)
+                Host.Config.Users.Add(new UserAccount { Name = name, Role = role, CanControlPtz = ptz, Cameras = ["*"],
+                    PasswordHash = PasswordHasher.Hash("pw-" + name) });
+    }
+
     public NvrClient Connect(string user = Viewer, string password = ViewerPassword)
         => NvrClient.Connect("127.0.0.1", Port, user, password, _ => true);
 

@@ -12,13 +12,9 @@ public class PtzTunnelTests : IClassFixture<NvrUnderTest>
     public PtzTunnelTests(NvrUnderTest nvr)
     {
         _nvr = nvr;
-        lock (nvr.Host.Config.Sync)
-        {
-            foreach (var (name, role, ptz) in new[] { ("carl", "administrative", true), ("dora", "viewer", true), ("eve", "viewer", false) })
-                if (nvr.Host.Config.FindUser(name) is null)
-                    nvr.Host.Config.Users.Add(new UserAccount { Name = name, Role = role, CanControlPtz = ptz, Cameras = ["*"],
-                        PasswordHash = PasswordHasher.Hash("pw-" + name) });
-        }
+        nvr.AddUser("carl", "administrative");
+        nvr.AddUser("dora");
+        nvr.AddUser("eve", ptz: false);
     }
 
     private NvrClient As(string name) => _nvr.Connect(name, "pw-" + name);

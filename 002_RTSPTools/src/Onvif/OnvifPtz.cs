@@ -40,6 +40,21 @@ public static class OnvifPtz
 	public static void RemovePreset(OnvifSoapClient client, PtzCapabilities ptz, string token)
 		=> Send(client, ptz, "RemovePreset", Element("PresetToken", token));
 
+	/// <summary>What PTZ the camera's first PTZ node offers, for a profile that has PTZ.</summary>
+	public static PtzCapabilities Capabilities(OnvifSoapClient client, string profileToken) {
+		var node = client.Call(Ptz, "GetNodes", $"<GetNodes xmlns=\"{Ptz}\"/>").Descendants()
+			.FirstOrDefault(e => e.Name.LocalName == "PTZNode");
+		bool Has(string name) => node?.Descendants().Any(e => e.Name.LocalName == name) == true;
+		var presets = node?.Elements().FirstOrDefault(e => e.Name.LocalName == "MaximumNumberOfPresets")?.Value;
+		return new PtzCapabilities {
+			ProfileToken = profileToken,
+			PanTilt = Has("ContinuousPanTiltVelocitySpace"),
+			Zoom = Has("ContinuousZoomVelocitySpace"),
+			MaxPresets = int.TryParse(presets, out var n) ? n : -1,
+			Home = node?.Elements().FirstOrDefault(e => e.Name.LocalName == "HomeSupported")?.Value.Trim() == "true",
+		};
+	}
+
 	static string Element(string name, string value) => $"<{name}>{WebUtility.HtmlEncode(value)}</{name}>";
 
 	static System.Xml.Linq.XDocument Send(OnvifSoapClient client, PtzCapabilities ptz, string operation, string parameters)

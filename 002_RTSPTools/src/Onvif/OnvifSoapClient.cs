@@ -93,10 +93,30 @@ public sealed class OnvifSoapClient : IDisposable
 		}
 	}
 
+	/// <summary>The camera's media profiles, each with its RTSP stream address.</summary>
+	public List<OnvifProfile> Profiles() {
+		var profiles = new List<OnvifProfile>();
+		foreach (var profile in ProfileElements()) {
+			var token = profile.Attribute("token")?.Value ?? "";
+			string Text(string name) => profile.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value.Trim() ?? "";
+			int Number(string name) => int.TryParse(Text(name), out var n) ? n : 0;
+			var reply = Call(MediaWsdl, "GetStreamUri", $"<GetStreamUri xmlns=\"{MediaWsdl}\"><StreamSetup>" +
+				"<Stream xmlns=\"http://www.onvif.org/ver10/schema\">RTP-Unicast</Stream><Transport xmlns=\"http://www.onvif.org/ver10/schema\">" +
+				"<Protocol>RTSP</Protocol></Transport></StreamSetup>" +
+				$"<ProfileToken>{WebUtility.HtmlEncode(token)}</ProfileToken></GetStreamUri>");
+			var uri = reply.Descendants().FirstOrDefault(e => e.Name.LocalName == "Uri")?.Value.Trim() ?? "";
+			profiles.Add(new OnvifProfile(token, Text("Name"), uri, Text("Encoding").ToUpperInvariant(), Number("Width"), Number("Height"),
+				Number("FrameRateLimit"), profile.Elements().Any(e => e.Name.LocalName == "PTZConfiguration")));
+		}
+		return profiles;
+	}
+
+	IEnumerable<XElement> ProfileElements()
+		=> Call(MediaWsdl, "GetProfiles", $"<GetProfiles xmlns=\"{MediaWsdl}\"/>").Descendants().Where(e => e.Name.LocalName == "Profiles");
+
 	/// <summary>A JPEG of the first media profile, or null when the camera gives none.</summary>
 	public byte[] Snapshot() {
-		var profiles = Call(MediaWsdl, "GetProfiles", $"<GetProfiles xmlns=\"{MediaWsdl}\"/>");
-		var token = profiles.Descendants().FirstOrDefault(e => e.Name.LocalName == "Profiles")?.Attribute("token")?.Value;
+		var token = ProfileElements().FirstOrDefault()?.Attribute("token")?.Value;
 		if (token == null) return null;
 		var reply = Call(MediaWsdl, "GetSnapshotUri",
 			$"<GetSnapshotUri xmlns=\"{MediaWsdl}\"><ProfileToken>{WebUtility.HtmlEncode(token)}</ProfileToken></GetSnapshotUri>");
