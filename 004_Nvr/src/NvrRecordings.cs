@@ -63,7 +63,7 @@ public sealed class NvrRecordings : IDisposable
             int attempts = 0;
             while (true)
             {
-                var connection = Take();
+                var connection = Take(fresh: attempts > 0);
                 try
                 {
                     // Set on every use, because the login in Open leaves its own timeout on a
@@ -135,7 +135,7 @@ public sealed class NvrRecordings : IDisposable
                 Connection connection;
                 // Failing to dial or log in is returned as a message, just like a stream that ends
                 // early, rather than thrown.
-                try { connection = Take(); }
+                try { connection = Take(fresh: attempts > 0); }
                 catch (NvrException ex) { return ex.Message; }
                 bool receivedMedia = false;
                 // Disposing from another thread makes a blocked read fail straight away; the catch
@@ -242,13 +242,15 @@ public sealed class NvrRecordings : IDisposable
         }
     }
 
-    private Connection Take()
+    /// <param name="fresh">Dial a new connection: the retry after a pooled one failed, whose
+    /// companions in the pool are likely dead as well.</param>
+    private Connection Take(bool fresh = false)
     {
         lock (_idle)
         {
             if (_disposed)
                 throw new NvrException("Closed.");
-            while (_idle.Count > 0)
+            while (!fresh && _idle.Count > 0)
             {
                 var c = _idle.Pop();
                 // Ages are measured from LastUsedUtc, which Give sets. The stack hands out the
