@@ -26,6 +26,8 @@ public sealed class CameraManager : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly AutoResetEvent _wake = new(false);
     private List<Camera> _cameras = [];
+    /// <summary>When each camera with nothing connected may be probed again (poll thread only).</summary>
+    private readonly Dictionary<Camera, DateTime> _nextProbeUtc = [];
     private Thread? _poll;
 
     public CameraManager(NvrConfig config, ILoggerFactory loggers)
@@ -75,18 +77,15 @@ public sealed class CameraManager : IDisposable
             lock (_config.Sync) configured = _config.Cameras.ToList();
             var allowed = Licensing?.CamerasAllowed ?? NvrLicensing.BuiltInCameras;
             var running = Cameras;
-            var next = new List<Camera>();
             var enabled = 0;
-            foreach (var config in configured)
-            {
-                // Cameras count against the licence in the configuration's order.
-                var licensed = config.Enabled && ++enabled <= allowed;
-                var same = running.FirstOrDefault(c => ReferenceEquals(c.Config, config) && c.Profiles.Count > 0 == (licensed && config.Profiles.Count > 0));
-                next.Add(same ?? StartCamera(config, licensed, allowed));
-            }
-            Volatile.Write(ref _cameras, next);
-            foreach (var gone in running.Where(c => !next.Contains(c)))
+            // Cameras count against the licence in the configuration's order.
+            var wanted = configured.Select(config => (Config: config, Licensed: config.Enabled && ++enabled <= allowed)).ToList();
+            var kept = wanted.Select(w => running.FirstOrDefault(c => ReferenceEquals(c.Config, w.Config)
+                && c.Profiles.Count > 0 == (w.Licensed && w.Config.Profiles.Count > 0))).ToList();
+            // What goes is stopped before anything new starts, so a changed camera is never connected twice.
+            foreach (var gone in running.Where(c => !kept.Contains(c)))
                 StopCamera(gone);
+            Volatile.Write(ref _cameras, wanted.Select((w, i) => kept[i] ?? StartCamera(w.Config, w.Licensed, allowed)).ToList());
         }
         _wake.Set();
     }
@@ -255,7 +254,9 @@ public sealed class CameraManager : IDisposable
     {
         while (!_stop.IsCancellationRequested)
         {
-            foreach (var camera in Cameras)
+            var cameras = Cameras;
+            foreach (var gone in _nextProbeUtc.Keys.Where(c => !cameras.Contains(c)).ToList()) _nextProbeUtc.Remove(gone);
+            foreach (var camera in cameras)
             {
                 if (camera.Profiles.Count == 0) continue;
                 try { Maintain(camera); }
@@ -305,17 +306,19 @@ public sealed class CameraManager : IDisposable
         return day < schedule.Days.Count && slot < schedule.Days[day].Length ? schedule.Days[day][slot] : '-';
     }
 
-    /// <summary>A camera none of whose streams is connected is online while its ports answer.</summary>
+    /// <summary>A camera none of whose streams is connected is online while its ports answer. Asked
+    /// at most twice a minute, so a camera that is off does not hold up the others' pass.</summary>
     private void CheckReachable(Camera camera)
     {
-        if (camera.Online) return;
+        if (camera.Online || _nextProbeUtc.GetValueOrDefault(camera) > DateTime.UtcNow) return;
+        _nextProbeUtc[camera] = DateTime.UtcNow + ReachableFor / 2;
         var config = camera.Config;
         foreach (var port in new[] { config.RtspPort, config.OnvifPort })
         {
             try
             {
                 using var tcp = new System.Net.Sockets.TcpClient();
-                if (tcp.ConnectAsync(config.Address, port).Wait(TimeSpan.FromSeconds(2)))
+                if (tcp.ConnectAsync(config.Address, port).Wait(TimeSpan.FromSeconds(1)))
                 {
                     camera.MarkReachable(true, ReachableFor);
                     return;
