@@ -295,9 +295,12 @@ public sealed class RTSPClient
     private RtspReply Request(string method, string url, string headers = "")
     {
         var reply = ReadMessage(Send(method, url, headers));
-        if (reply.Status == 401 && _challenge == null && reply.Header("www-authenticate").Length > 0)
+        // Logged in once when asked, and again when the camera says only its nonce went stale.
+        var challenge = reply.Header("www-authenticate");
+        if (reply.Status == 401 && challenge.Length > 0
+            && (_challenge == null || challenge.Contains("stale=true", StringComparison.OrdinalIgnoreCase)))
         {
-            _challenge = reply.Header("www-authenticate");
+            _challenge = challenge;
             reply = ReadMessage(Send(method, url, headers));
         }
         if (reply.Status == 200) return reply;
