@@ -49,6 +49,23 @@ public class RtspRulesTests
     }
 
     [Fact]
+    public void Mpeg4_FramesEndAtTheMarker_AnIVopGetsTheConfig_AndADamagedFrameIsDropped()
+    {
+        var config = new byte[] { 0, 0, 1, 0x20, 0x08 };   // a VOL
+        var units = new List<byte[][]>();
+        var depacketizer = new VideoDepacketizer("MP4V-ES", config, (nals, _) => units.Add(nals.Select(n => n.ToArray()).ToArray()));
+        depacketizer.Push(new byte[] { 0, 0, 1, 0xB6, 0x10 }, 1, 100, false);   // an I-VOP in two pieces
+        depacketizer.Push(new byte[] { 0xAA }, 2, 100, true);
+        depacketizer.Push(new byte[] { 0, 0, 1, 0xB6, 0x50 }, 3, 200, false);   // a P-VOP whose second piece is lost
+        depacketizer.Push(new byte[] { 0xBB }, 5, 200, true);
+        depacketizer.Push(new byte[] { 0, 0, 1, 0xB6, 0x50, 0xCC }, 6, 300, true);
+
+        Assert.Equal(2, units.Count);
+        Assert.Equal(new[] { config, new byte[] { 0, 0, 1, 0xB6, 0x10, 0xAA } }, units[0]);
+        Assert.Equal(new[] { new byte[] { 0, 0, 1, 0xB6, 0x50, 0xCC } }, units[1]);
+    }
+
+    [Fact]
     public void Aac_AuHeadersSplitAPacketIntoRawAccessUnits()
     {
         var media = SdpMedia.Parse("m=audio 0 RTP/AVP 97\na=rtpmap:97 MPEG4-GENERIC/16000/1\n" +
