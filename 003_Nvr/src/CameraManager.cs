@@ -342,8 +342,8 @@ public sealed class CameraManager : IDisposable
             foreach (var profile in camera.Profiles)
             {
                 var settings = profile.Profile;
-                if (profile.ActualStream is { } actual && (actual.Width, actual.Height) != (settings.Width, settings.Height)
-                    | (actual.Encoding.Length > 0 && actual.Encoding != settings.Encoding))
+                if (profile.ActualStream is { } actual && ((actual.Width, actual.Height) != (settings.Width, settings.Height)
+                    || (actual.Encoding.Length > 0 && actual.Encoding != settings.Encoding)))
                 {
                     _log.LogInformation("{Camera}/{Profile}: the camera streams {Width}x{Height} {Encoding}",
                         camera.Name, profile.Name, actual.Width, actual.Height, actual.Encoding);
