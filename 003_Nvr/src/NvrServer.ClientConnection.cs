@@ -18,6 +18,8 @@ public sealed partial class NvrServer
             var camera = _server._cameras.Find(request?.Camera);
             if (request is null || camera is null || !_user!.MaySee(camera.Id))
                 return new ErrorMessage("error", "ptz", $"No camera '{request?.Camera}'.");
+            if (camera.Profiles.Count == 0)
+                return new ErrorMessage("error", "ptz", $"{camera.Name} is not ready: {camera.Status}");
             PtzCapabilities? capabilities;
             lock (_server._config.Sync) capabilities = camera.Config.Ptz;
             if (capabilities is null)
@@ -73,6 +75,11 @@ public sealed partial class NvrServer
             if (request is null || camera is null || !_user!.MaySee(camera.Id))
             {
                 Send(new ErrorMessage("error", "tunnel", $"No camera '{request?.Camera}'."));
+                return;
+            }
+            if (camera.Profiles.Count == 0)
+            {
+                Send(new ErrorMessage("error", "tunnel", $"{camera.Name} is not ready: {camera.Status}"));
                 return;
             }
             string address;

@@ -75,4 +75,30 @@ public class PtzTunnelTests : IClassFixture<NvrUnderTest>
         Assert.StartsWith("HTTP/1.", answer);
         Assert.Contains("Camera stand-in", answer);
     }
+
+    [Fact]
+    public void PtzAndTunnel_RefuseACameraPastTheLicensedAllowance()
+    {
+        // Two profile-less cameras fill the built-in allowance of four; the fifth is not started.
+        var extra = new[] { _nvr.CameraConfig("c3", "always"), _nvr.CameraConfig("c4", "always"), _nvr.CameraConfig("c5", "always") };
+        extra[0].Profiles = [];
+        extra[1].Profiles = [];
+        lock (_nvr.Host.Config.Sync) _nvr.Host.Config.Cameras.AddRange(extra);
+        _nvr.Host.Cameras!.Reconcile();
+        try
+        {
+            using var carl = As("carl");
+            var calls = _nvr.Camera.Control("/calls");
+            var ptz = Assert.Throws<NvrException>(() => carl.Request<PtzMessage>(new PtzRequest("ptz", "c5", "move", 0.5)));
+            Assert.Contains("c5 is not ready: Not licensed", ptz.Message);
+            var tunnel = Assert.Throws<NvrException>(() => carl.OpenTunnel("c5"));
+            Assert.Contains("c5 is not ready: Not licensed", tunnel.Message);
+            Assert.Equal(calls, _nvr.Camera.Control("/calls"));
+        }
+        finally
+        {
+            lock (_nvr.Host.Config.Sync) _nvr.Host.Config.Cameras.RemoveAll(extra.Contains);
+            _nvr.Host.Cameras!.Reconcile();
+        }
+    }
 }
