@@ -50,7 +50,9 @@ def rtsp_server(args):
         picture = ("videotestsrc is-live=true pattern=ball motion=sweep "
                    "! video/x-raw,width=640,height=360,framerate=15/1 ! " + encoder)
         factory.set_launch("( " + picture + (" " + AUDIO if args.audio else "") + " )")
-        factory.set_shared(True)
+        # Each client gets a media of its own, as a camera serves several viewers at once: a shared
+        # live media refuses late joiners when it has audio, and can fail when clients come and go.
+        factory.set_shared(False)
         factory.set_protocols(GstRtsp.RTSPLowerTrans.TCP)
         permissions = GstRtspServer.RTSPPermissions()
         permissions.add_role_from_structure(role)

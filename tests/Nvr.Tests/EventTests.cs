@@ -7,18 +7,26 @@ namespace Nvr.Tests;
 /// records and sends e-mail), and one whose motion is to be found on the NVR.</summary>
 public sealed class EventsNvr : NvrUnderTest
 {
-    public static readonly SmtpStandIn Smtp = new();
+    public EventsNvr() : this(new SmtpStandIn()) { }
 
-    public EventsNvr() : base(config =>
+    private EventsNvr(SmtpStandIn smtp) : base(config =>
     {
         var quiet = config.Cameras.Single(c => c.Id == "quiet");
         quiet.Motion = new MotionSettings { Source = MotionSources.Camera, PreMotionSeconds = 2, PostMotionSeconds = 1 };
         quiet.Alarms.Add(new AlarmRule { Id = "door", Name = "Door", Topic = "tns1:Device/Trigger/DigitalInput", Record = true, Email = true });
-        config.Email = new EmailSettings { Server = "127.0.0.1", Port = Smtp.Port, UseSsl = false, FromAddress = "nvr@example.org",
+        config.Email = new EmailSettings { Server = "127.0.0.1", Port = smtp.Port, UseSsl = false, FromAddress = "nvr@example.org",
             Recipients = ["ops@example.org"], MinutesBetween = 10, AttachSnapshot = true };
         var server = config.Cameras.Single(c => c.Id == "standin");
         server.Motion = new MotionSettings { Source = MotionSources.Server };
-    }) { }
+    }) => Smtp = smtp;
+
+    public SmtpStandIn Smtp { get; }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        Smtp.Dispose();
+    }
 }
 
 public class EventTests : IClassFixture<EventsNvr>
@@ -58,7 +66,7 @@ public class EventTests : IClassFixture<EventsNvr>
         NvrUnderTest.Until(() => camera.MotionListenerState == "Subscribed");
         _nvr.Camera.Control("/raise?topic=input&value=true");
         NvrUnderTest.Until(() => Events(client, EventKinds.Alarm).Count == 1 && camera.Recording);
-        NvrUnderTest.Until(() => EventsNvr.Smtp.Printed.Contains("image/jpeg"));
+        NvrUnderTest.Until(() => _nvr.Smtp.Printed.Contains("image/jpeg"));
 
         // Again within MinutesBetween: journalled, but no second mail.
         _nvr.Camera.Control("/raise?topic=input&value=false");
@@ -66,9 +74,9 @@ public class EventTests : IClassFixture<EventsNvr>
         _nvr.Camera.Control("/raise?topic=input&value=true");
         NvrUnderTest.Until(() => Events(client, EventKinds.Alarm).Count == 2);
         Thread.Sleep(2000);
-        var mails = EventsNvr.Smtp.Printed.Split("---------- MESSAGE FOLLOWS ----------").Length - 1;
+        var mails = _nvr.Smtp.Printed.Split("---------- MESSAGE FOLLOWS ----------").Length - 1;
         Assert.Equal(1, mails);
-        Assert.Contains("Door - quiet", EventsNvr.Smtp.Printed);
+        Assert.Contains("Door - quiet", _nvr.Smtp.Printed);
         _nvr.Camera.Control("/raise?topic=input&value=false");
         NvrUnderTest.Until(() => Events(client, EventKinds.Alarm).All(e => e.EndUtc != null));
     }

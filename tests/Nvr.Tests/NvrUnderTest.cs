@@ -70,7 +70,7 @@ public class NvrUnderTest : IDisposable
         }
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         Host.Dispose();
         Camera.Dispose();
