@@ -40,7 +40,7 @@ public class ManagementTests : IClassFixture<NvrUnderTest>
     public void Camera_IsProbedTested_AddedRecordingAtOnce_EditedAndDeleted()
     {
         using var client = Carl();
-        var probe = client.Request<CameraProbeMessage>(new ProbeCameraRequest("probeCamera", "", "127.0.0.1", _nvr.Camera.OnvifPort,
+        var probe = client.Request<CameraProbeMessage>(new ProbeCameraRequest("probeCamera", "added", "127.0.0.1", _nvr.Camera.OnvifPort,
             CameraStandIn.User, CameraStandIn.Password));
         Assert.Equal(["main", "sub"], probe.Profiles.Select(p => p.Name));
         Assert.Equal($"rtsp://127.0.0.1:{_nvr.Camera.RtspPort}/h264", probe.Profiles[0].Uri);
@@ -58,6 +58,8 @@ public class ManagementTests : IClassFixture<NvrUnderTest>
         client.Request<ConfigMessage>(new SaveCameraRequest("saveCamera", added));
         NvrUnderTest.Until(() => _nvr.Host.Cameras!.Find("added")?.Recording == true);
         Assert.Null(Camera(client, "added").Password);
+        // What the probe found before the first save came with it: the camera has PTZ.
+        client.Request<PtzPresetsMessage>(new PtzRequest("ptz", "added", "presets"));
 
         // Saved again without a password: the stored one stays, and the camera runs as edited.
         added.Name = "Renamed";
