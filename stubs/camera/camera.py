@@ -3,18 +3,22 @@
 
 RTSP side: Debian's GStreamer RTSP server plays a live, moving test picture at
 rtsp://127.0.0.1:PORT/h264 (and /h265), RTP interleaved over TCP with RTCP sender reports,
-optionally with G.711 A-law audio, behind a Digest (or Basic) login. ONVIF side (onvif.py): SOAP
+optionally with G.711 A-law audio, behind a Digest (or Basic) login; with --tls it serves RTSPS
+(rtsps://) with a self-signed certificate made at start. ONVIF side (onvif.py): SOAP
 over HTTP on --onvif-port, which is also the camera's web page. Run with Debian's python (it has gi):
 
-    /usr/bin/python3 stubs/camera/camera.py --rtsp-port 8554 --onvif-port 8080 --user admin --password secret [--audio]
+    /usr/bin/python3 stubs/camera/camera.py --rtsp-port 8554 --onvif-port 8080 --user admin --password secret [--audio] [--tls]
 """
 import argparse
+import os
+import subprocess
+import tempfile
 import gi
 
 gi.require_version("Gst", "1.0")
 gi.require_version("GstRtsp", "1.0")
 gi.require_version("GstRtspServer", "1.0")
-from gi.repository import GLib, Gst, GstRtsp, GstRtspServer  # noqa: E402
+from gi.repository import Gio, GLib, Gst, GstRtsp, GstRtspServer  # noqa: E402
 
 import onvif  # noqa: E402
 
@@ -41,6 +45,8 @@ def rtsp_server(args):
         auth.set_supported_methods(GstRtsp.RTSPAuthMethod.DIGEST)
     else:
         auth.add_basic(GstRtspServer.RTSPAuth.make_basic(args.user, args.password), token)
+    if args.tls:
+        auth.set_tls_certificate(Gio.TlsCertificate.new_from_pem(self_signed(), -1))
     server.set_auth(auth)
 
     role = Gst.Structure.new_from_string(
@@ -59,6 +65,16 @@ def rtsp_server(args):
         factory.set_permissions(permissions)
         server.get_mount_points().add_factory("/" + path, factory)
     server.attach(None)
+
+
+def self_signed():
+    """A certificate for 127.0.0.1 and its key (PEM), made with openssl for this run."""
+    with tempfile.TemporaryDirectory() as folder:
+        key, cert = os.path.join(folder, "key.pem"), os.path.join(folder, "cert.pem")
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=127.0.0.1",
+                        "-keyout", key, "-out", cert], check=True, capture_output=True)
+        with open(cert) as c, open(key) as k:
+            return c.read() + k.read()
 
 
 def snapshot():
@@ -80,6 +96,7 @@ def main():
     parser.add_argument("--password", default="secret")
     parser.add_argument("--auth", choices=["digest", "basic"], default="digest")
     parser.add_argument("--audio", action="store_true", help="add G.711 A-law audio")
+    parser.add_argument("--tls", action="store_true", help="serve RTSPS with a self-signed certificate")
     parser.add_argument("--onvif-port", type=int, default=8080)
     parser.add_argument("--audio-outputs", type=int, default=1, help="ONVIF audio outputs (speakers)")
     parser.add_argument("--clock-offset", type=int, default=0, help="seconds the camera's clock is off")
@@ -87,7 +104,7 @@ def main():
     Gst.init(None)
     rtsp_server(args)
     onvif.serve(args, snapshot())
-    print(f"camera stand-in: rtsp://127.0.0.1:{args.rtsp_port}/h264 and /h265, "
+    print(f"camera stand-in: {'rtsps' if args.tls else 'rtsp'}://127.0.0.1:{args.rtsp_port}/h264 and /h265, "
           f"ONVIF http://127.0.0.1:{args.onvif_port}/onvif/device_service", flush=True)
     GLib.MainLoop().run()
 

@@ -133,3 +133,21 @@ public class RtspReconnectTests
         Assert.True(connected.Wait(TimeSpan.FromSeconds(20)));
     }
 }
+
+/// <summary>A camera that speaks RTSP over TLS; its own stand-in, started with --tls.</summary>
+public class RtspsSessionTests
+{
+    [Fact]
+    public void Session_RecordsFromAnRtspsAddress()
+    {
+        using var camera = new CameraStandIn("--tls");
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tls.mp4");
+        using var session = new RtspSession(camera.Url().Replace("rtsp://", "rtsps://"), CameraStandIn.User, CameraStandIn.Password);
+        session.Start();
+        NvrUnderTest.Until(() => session.StreamInfo != null, 15);
+        Assert.True(session.StartRecording(new RecordingOptions { FilePath = file }, out var why), why);
+        Thread.Sleep(2500);
+        Assert.True(session.StopRecording(out why), why);
+        Assert.True(new FileInfo(file).Length > 10_000);
+    }
+}

@@ -1,3 +1,4 @@
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging;
@@ -7,7 +8,7 @@ using RTSPTools.Onvif;
 namespace RTSP;
 
 /// <summary>
-/// One RTSP connection to a camera, RTP interleaved over TCP. Connect returns at once; the
+/// One RTSP connection to a camera, RTP interleaved over TCP (over TLS for rtsps). Connect returns at once; the
 /// handshake (OPTIONS, DESCRIBE with Basic or Digest login, SETUP, then PLAY from
 /// SetupMessageCompleted) and the media run on the client's own thread, which raises every event.
 /// </summary>
@@ -29,7 +30,7 @@ public sealed class RTSPClient
     private string _username, _password;
     private MEDIA_REQUEST _media;
     private TcpClient _tcp;
-    private NetworkStream _stream;   // requests are written here, from whichever thread sends them
+    private Stream _stream;          // requests are written here, from whichever thread sends them
     private Stream _reader;          // and everything is read here, on the client's thread
     private Thread _thread;
     private Timer _keepAlive;
@@ -85,28 +86,39 @@ public sealed class RTSPClient
         if (transport != RTP_TRANSPORT.TCP)
             throw new NotSupportedException("Only RTP over the RTSP connection (TCP) is supported.");
         _url = new Uri(url);
-        if (!_url.Scheme.Equals("rtsp", StringComparison.OrdinalIgnoreCase))
+        if (!_url.Scheme.Equals("rtsp", StringComparison.OrdinalIgnoreCase) && !_url.Scheme.Equals("rtsps", StringComparison.OrdinalIgnoreCase))
             throw new NotSupportedException(_url.Scheme + " URLs are not supported.");
         // Credentials in the URL are the fallback, and never go out in a request line.
         var info = _url.UserInfo.Split(':', 2);
         _username = !string.IsNullOrEmpty(username) ? username : Uri.UnescapeDataString(info[0]);
         _password = !string.IsNullOrEmpty(username) ? password ?? "" : info.Length > 1 ? Uri.UnescapeDataString(info[1]) : "";
-        _requestUrl = $"rtsp://{_url.Host}:{(_url.Port > 0 ? _url.Port : 554)}{_url.PathAndQuery}";
+        _requestUrl = $"{_url.Scheme.ToLowerInvariant()}://{_url.Host}:{Port}{_url.PathAndQuery}";
         _media = media;
         _thread = new Thread(Run) { IsBackground = true, Name = "RTSP " + _url.Host };
         _thread.Start();
     }
+
+    private bool Tls => _url.Scheme.Equals("rtsps", StringComparison.OrdinalIgnoreCase);
+    private int Port => _url.Port > 0 ? _url.Port : Tls ? 322 : 554;
 
     private void Run()
     {
         try
         {
             _tcp = new TcpClient { NoDelay = true };
-            if (!_tcp.ConnectAsync(_url.Host, _url.Port > 0 ? _url.Port : 554).Wait(ConnectTimeout))
+            if (!_tcp.ConnectAsync(_url.Host, Port).Wait(ConnectTimeout))
                 throw new TimeoutException($"{_url.Host} did not answer within {ConnectTimeout.TotalSeconds:0} s.");
             if (_stopped) { Close(); return; }
             _tcp.ReceiveTimeout = _tcp.SendTimeout = (int)ConnectTimeout.TotalMilliseconds;
             _stream = _tcp.GetStream();
+            if (Tls)
+            {
+                // Cameras present self-signed certificates, and a camera's settings have no place to pin
+                // one: the certificate is accepted as presented.
+                var tls = new SslStream(_stream, false, (_, _, _, _) => true);
+                tls.AuthenticateAsClient(_url.Host);
+                _stream = tls;
+            }
             _reader = new BufferedStream(_stream);
 
             var options = Request("OPTIONS", _requestUrl);
