@@ -86,19 +86,19 @@ public sealed class RTSPClient
         if (transport != RTP_TRANSPORT.TCP)
             throw new NotSupportedException("Only RTP over the RTSP connection (TCP) is supported.");
         _url = new Uri(url);
-        if (!_url.Scheme.Equals("rtsp", StringComparison.OrdinalIgnoreCase) && !_url.Scheme.Equals("rtsps", StringComparison.OrdinalIgnoreCase))
+        if (_url.Scheme is not ("rtsp" or "rtsps"))   // Uri gives the scheme in lower case
             throw new NotSupportedException(_url.Scheme + " URLs are not supported.");
         // Credentials in the URL are the fallback, and never go out in a request line.
         var info = _url.UserInfo.Split(':', 2);
         _username = !string.IsNullOrEmpty(username) ? username : Uri.UnescapeDataString(info[0]);
         _password = !string.IsNullOrEmpty(username) ? password ?? "" : info.Length > 1 ? Uri.UnescapeDataString(info[1]) : "";
-        _requestUrl = $"{_url.Scheme.ToLowerInvariant()}://{_url.Host}:{Port}{_url.PathAndQuery}";
+        _requestUrl = $"{_url.Scheme}://{_url.Host}:{Port}{_url.PathAndQuery}";
         _media = media;
         _thread = new Thread(Run) { IsBackground = true, Name = "RTSP " + _url.Host };
         _thread.Start();
     }
 
-    private bool Tls => _url.Scheme.Equals("rtsps", StringComparison.OrdinalIgnoreCase);
+    private bool Tls => _url.Scheme == "rtsps";
     private int Port => _url.Port > 0 ? _url.Port : Tls ? 322 : 554;
 
     private void Run()
