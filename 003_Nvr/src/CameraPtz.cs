@@ -347,8 +347,10 @@ public sealed class CameraPtz
                 else if (wanted != (0d, 0d, 0d) && (!moving || wanted != sent))
                 {
                     // Sent only when the camera is not known to be moving or the speed has
-                    // changed, so a steady stream of the same move sends one command.
-                    Soap((c, p) => { OnvifPtz.ContinuousMove(c, p, wanted.Pan, wanted.Tilt, wanted.Zoom); return 0; });
+                    // changed, so a steady stream of the same move sends one command. A home or
+                    // preset asked for since the move was read has dropped it, and may already
+                    // have been sent: the move is not sent after it.
+                    Soap((c, p) => { lock (_sync) if (_forget) return 0; OnvifPtz.ContinuousMove(c, p, wanted.Pan, wanted.Tilt, wanted.Zoom); return 0; });
                     moving = true;
                     sent = wanted;
                     sentAt = DateTime.UtcNow;

@@ -30,6 +30,11 @@ public sealed class FileLoggerProvider : ILoggerProvider
     /// taken off the queue but not yet written.
     /// </summary>
     private readonly ManualResetEventSlim _idle = new(initialState: true);
+    /// <summary>
+    /// Lines handed over and not yet written: counted before they are queued and until the writer is done with
+    /// them, so Flush cannot miss a line the writer has taken but not yet marked as held.
+    /// </summary>
+    private int _pending;
     private readonly Thread _writer;
     private StreamWriter? _file;
     private DateTime _fileDay;
@@ -73,8 +78,17 @@ public sealed class FileLoggerProvider : ILoggerProvider
         // Local time, to match the file's day. Lines stamped just before midnight can land in the
         // next day's file if the writer picks them up after midnight.
         string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {Short(level)} {category}: {message}";
-        // Dropping a line when the queue is jammed is better than the logger holding up whatever was logged.
-        _ = _lines.TryAdd(line);
+        Interlocked.Increment(ref _pending);
+        try
+        {
+            // Dropping a line when the queue is jammed is better than the logger holding up whatever was logged.
+            if (_lines.TryAdd(line)) return;
+        }
+        catch (InvalidOperationException)
+        {
+            // Dispose completed adding after the check above; the line is ignored like any after it.
+        }
+        Interlocked.Decrement(ref _pending);
     }
 
     private static string Short(LogLevel level) => level switch
@@ -92,7 +106,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
     public void Flush(TimeSpan timeout)
     {
         DateTime stop = DateTime.UtcNow + timeout;
-        while (_lines.Count > 0 && DateTime.UtcNow < stop)
+        while (Volatile.Read(ref _pending) > 0 && DateTime.UtcNow < stop)
         {
             Thread.Sleep(10);
         }
@@ -106,6 +120,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
         foreach (string first in _lines.GetConsumingEnumerable())
         {
             _idle.Reset();
+            int taken = 1;
             try
             {
                 StreamWriter file = FileFor(DateTime.Now);
@@ -114,6 +129,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
                 // not one per line.
                 while (_lines.TryTake(out string? next))
                 {
+                    taken++;
                     file.WriteLine(next);
                 }
                 file.Flush(); // A crash often comes a line or two after the thought that was about to be logged.
@@ -123,6 +139,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
             }
             finally
             {
+                Interlocked.Add(ref _pending, -taken);
                 _idle.Set();
             }
         }
@@ -139,6 +156,9 @@ public sealed class FileLoggerProvider : ILoggerProvider
         }
 
         _file?.Dispose();
+        // Cleared first, so a new file that fails to open is tried again on the next line rather
+        // than the disposed one being kept for the rest of the day.
+        _file = null;
         _fileDay = now.Date;
         string path = Path.Combine(_directory, $"nvr-{now:yyyyMMdd}.log");
         _file = new StreamWriter(

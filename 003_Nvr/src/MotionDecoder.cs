@@ -67,6 +67,8 @@ public sealed class MotionDecoder : IDisposable
         var open = ffmpeg.avcodec_open2(_ctx, decoder, null);
         if (open < 0)
         {
+            // No caller gets the object to dispose, so the context is freed here.
+            Dispose();
             throw new InvalidOperationException("Opening the decoder failed: " + Error(open));
         }
         _packet = ffmpeg.av_packet_alloc();
@@ -167,7 +169,7 @@ public sealed class MotionDecoder : IDisposable
         }
         // The buffers are reallocated only when the output size changes, so a steady stream
         // allocates nothing per frame.
-        if (_small.Length != outW * outH)
+        if (_small.Length != outW * outH || _sums.Length != outW)
         {
             _small = new byte[outW * outH];
             _sums = new int[outW];

@@ -81,6 +81,11 @@ public sealed class NvrMotionAnalyzer : IDisposable
                 State = "Failed: " + ex.Message;
                 _log.LogWarning(ex, "NVR motion detection failed - starting again in 15 s");
             }
+            catch (Exception)
+            {
+                // Stopping: whatever the stop broke is not wanted any more, and must not end the
+                // process from this thread.
+            }
             finally
             {
                 decoder?.Dispose();
@@ -195,11 +200,13 @@ public sealed class NvrMotionAnalyzer : IDisposable
             if (i >= annexB.Length - 1 || annexB[i] != 1) return fallback;
             header = annexB[i + 1];
         }
-        // An H265 NAL header has its top bit clear and the type in bits 1 to 6. Types 16 to 21 are
-        // random access pictures and 32 to 34 are VPS, SPS and PPS. Failing that, the H264 type is
-        // the low five bits: 5 is an IDR picture, 7 an SPS and 8 a PPS. Any other header keeps the
-        // session's codec name.
-        return (header & 0x80) == 0 && ((header >> 1) & 0x3F) is >= 16 and <= 21 or >= 32 and <= 34
+        // An H265 NAL header has its top bit clear, the type in bits 1 to 6 and, in the base layer
+        // a camera sends, the layer id's top bit (bit 0) clear too - which tells it from an H264
+        // SPS or IDR header with reference level 1 (0x27, 0x25). Types 16 to 21 are random access
+        // pictures and 32 to 34 are VPS, SPS and PPS. Failing that, the H264 type is the low five
+        // bits: 5 is an IDR picture, 7 an SPS and 8 a PPS. Any other header keeps the session's
+        // codec name.
+        return (header & 0x81) == 0 && ((header >> 1) & 0x3F) is >= 16 and <= 21 or >= 32 and <= 34
             ? "H265"
             : ((header & 0x1F) is 5 or 7 or 8 ? "H264" : fallback);
     }

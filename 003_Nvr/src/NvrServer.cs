@@ -294,6 +294,10 @@ public sealed partial class NvrServer : IDisposable
             _client.ReceiveTimeout = timeout;
             _client.SendTimeout = timeout;
             var deadline = DateTime.UtcNow.AddMilliseconds(timeout);
+            // The deadline itself closes the connection: the read timeouts are per read, so a
+            // client sending a byte just inside each would otherwise hold it (and its thread) for
+            // as long as it liked. A login that ends in time disposes the timer on return.
+            using var overdue = new Timer(_ => Close(), null, timeout, Timeout.Infinite);
 
             // Closing the TLS stream also closes the socket stream beneath it.
             _tls = new SslStream(_client.GetStream(), leaveInnerStreamOpen: false);
@@ -1687,8 +1691,11 @@ public sealed partial class NvrServer : IDisposable
 
         private void Prune(DateTime now)
         {
+            // Failures past the window no longer count, whether or not their address came back
+            // to have them dropped.
+            var window = TimeSpan.FromSeconds(_settings.FailureWindowSeconds);
             foreach (var address in _byAddress
-                         .Where(kv => kv.Value.LockedUntil < now && kv.Value.FailedAt.Count == 0)
+                         .Where(kv => kv.Value.LockedUntil < now && kv.Value.FailedAt.All(f => now - f.At > window))
                          .Select(kv => kv.Key)
                          .ToList())
                 _byAddress.Remove(address);

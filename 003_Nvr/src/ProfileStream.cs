@@ -599,9 +599,10 @@ public sealed class ProfileStream : IDisposable
     internal static string Redact(string uri)
     {
         var schemeEnd = uri.IndexOf("://", StringComparison.Ordinal);
-        var credEnd = uri.IndexOf('@');
-        // Only the first '@' is looked for. If it does not come after "://", there are no
-        // credentials and the address is returned unchanged.
+        var pathStart = schemeEnd < 0 ? -1 : uri.IndexOf('/', schemeEnd + 3);
+        // The last '@' before the path ends the credentials, so a password holding an '@' of its
+        // own is hidden whole. If there is none after "://", the address is returned unchanged.
+        var credEnd = uri.LastIndexOf('@', pathStart < 0 ? uri.Length - 1 : pathStart);
         if (schemeEnd < 0 || credEnd <= schemeEnd) return uri;
         return uri[..(schemeEnd + 3)] + "***@" + uri[(credEnd + 1)..];
     }

@@ -71,6 +71,8 @@ public sealed class RecordedFile : IDisposable
 	/// <summary>One list per moof, holding the samples of all its trafs in order of time.</summary>
 	private IEnumerable<List<RecordedMedia>> MediaFragments()
 	{
+		// From the top, so a scan or an enumeration before this one does not leave it at the end.
+		_file.Position = 0;
 		while (TryReadBoxHeader(out string type, out long size, out long payloadStart))
 		{
 			if (type != "moof")
@@ -179,6 +181,8 @@ public sealed class RecordedFile : IDisposable
 	/// <summary>The video track's frames: timestamp at 90 kHz, keyframe flag, and the frame in Annex B ready to be put before a decoder.</summary>
 	public IEnumerable<RecordedFrame> Frames()
 	{
+		// From the top, so a scan or an enumeration before this one does not leave it at the end.
+		_file.Position = 0;
 		while (TryReadBoxHeader(out string type, out long size, out long payloadStart))
 		{
 			if (type != "moof")
@@ -234,6 +238,8 @@ public sealed class RecordedFile : IDisposable
 	{
 		// ulong.MaxValue marks that no moof has been read yet; a file with none plays for zero.
 		ulong first = ulong.MaxValue, end = 0;
+		// From the top, so an enumeration before this one does not leave it at the end.
+		_file.Position = 0;
 		while (TryReadBoxHeader(out string type, out long size, out long payloadStart))
 		{
 			if (type == "moof")

@@ -476,7 +476,9 @@ public sealed class StorageKeeper : IDisposable
             DeleteOldest(new[] { v }, () => v.UsedBytes <= target, ref deleted, ref freed);
         }
 
-        var usable = states.Where(v => v.Problem == null).ToList();
+        // A drive with neither a measurable disk nor a quota has no room that deleting could
+        // raise, so it takes no part: deleting for it would empty it and still find no room.
+        var usable = states.Where(v => v.Problem == null && (v.DiskFree >= 0 || v.LimitBytes > 0)).ToList();
         // Disk-wide deletion only starts when no usable drive can take a file, and stops as soon
         // as any one has RoomToMakeOf free; oldest recordings across all usable drives go first.
         if (usable.Count > 0 && !usable.Any(v => v.Room >= MinimumRoomOf(v)))
@@ -515,7 +517,8 @@ public sealed class StorageKeeper : IDisposable
                 // journal.
                 var v = volumes.FirstOrDefault(x => r.Path.StartsWith(x.Path, StringComparison.OrdinalIgnoreCase));
                 if (v == null) continue;
-                long size = r.Bytes;
+                // Nothing is freed by a file that is already gone.
+                long size = 0;
                 try
                 {
                     var f = new FileInfo(r.Path);

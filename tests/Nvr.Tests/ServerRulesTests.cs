@@ -21,6 +21,13 @@ public class ServerRulesTests
     }
 
     [Fact]
+    public void Addresses_AreLoggedWithoutTheirCredentials()
+    {
+        Assert.Equal("rtsp://***@127.0.0.1:8554/h265", ProfileStream.Redact("rtsp://admin:se@cret@127.0.0.1:8554/h265"));
+        Assert.Equal("rtsp://127.0.0.1:8554/a@b", ProfileStream.Redact("rtsp://127.0.0.1:8554/a@b"));
+    }
+
+    [Fact]
     public void Passwords_AreSaltedHashesThatCarryTheirIterations()
     {
         var hash = PasswordHasher.Hash("secret", 1000);

@@ -79,6 +79,12 @@ public class ServerTests : IClassFixture<NvrUnderTest>
         Assert.Null(pool.Fetch("standin", "main", recording.StartUtc, recording.EndUtc, null, (in NvrVideoFrame _) => fetched++));
         Assert.True(fetched >= played - 2, $"{fetched} frames fetched, {played} played");
         Assert.True(clock.Elapsed < recording.EndUtc - recording.StartUtc, "a fetch does not wait out the recorded time");
+
+        // A file measured first still gives its frames.
+        var path = _nvr.Host.Cameras.Journal!.Recordings("standin", "main", recording.StartUtc, recording.EndUtc)[0].Path;
+        using var file = RecordedFile.Open(path);
+        Assert.True(file.ScanDuration() > TimeSpan.Zero);
+        Assert.NotEmpty(file.Frames());
     }
 
     [Fact]
