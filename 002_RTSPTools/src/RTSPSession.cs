@@ -475,7 +475,9 @@ namespace RTSPTools
                 {
                     message = ex.Message;
                     // A constructor or pre-roll failure leaves no recorder behind, so a later
-                    // StartRecording is not refused as a duplicate.
+                    // StartRecording is not refused as a duplicate; one already made is closed
+                    // with its file.
+                    _recorder?.Dispose();
                     _recorder = null;
                     return false;
                 }
@@ -592,17 +594,18 @@ namespace RTSPTools
             {
                 _recorder = new VideoRecorder(next, _codec, Logger);
                 _recorder.ConfigureAudio(_audioConfig);
-                _pendingRecording = next;
                 _recordFromSequence = 0;
                 _recorder.SetOutOfBandParameterSets(_buffer.ParameterSets);
+                _pendingRecording = next;
             }
             catch (Exception ex)
             {
                 // Keep recording to the current file rather than losing what is being written; a
                 // failed rotation is not a failed recording.
                 Logger.LogError(ex, "Could not start {Path}; staying on {Old}", next.FilePath, oldPath);
-                // On failure the old recorder is restored and the rotation is dropped rather than
-                // being queued again.
+                // On failure the new recorder, if made, is closed with its file, the old one is
+                // restored and the rotation is dropped rather than being queued again.
+                if (_recorder != old) _recorder.Dispose();
                 _recorder = old;
                 return;
             }
@@ -756,7 +759,9 @@ namespace RTSPTools
                 OnSessionStarting();
                 StartGeneration();
                 // The watchdog checks once per stale threshold, so a stall is noticed between one
-                // and two thresholds after the last frame.
+                // and two thresholds after the last frame. One left running by a fatal reason is
+                // disposed first, so two never run at once.
+                _watchdog?.Dispose();
                 _watchdog = new Timer(_ => CheckForStaleConnection(), null, _staleThreshold, _staleThreshold);
             }
         }
@@ -907,7 +912,11 @@ namespace RTSPTools
 
         private void ApplyStreamConfiguration(NewStreamEventArgs args)
         {
-            // Anything that is neither H264 nor MP4V-ES, JPEG included, is treated as H.265 here.
+            // JPEG has no codec here to be buffered or recorded as. Thrown on the client's thread,
+            // which ends the connection with the camera refused as sending nothing decodable.
+            if (args.StreamType == "JPEG")
+                throw new RtspRefusedException(DisconnectReason.NoSupportedMedia, "The camera sends JPEG pictures, which cannot be recorded.", false);
+            // Anything that is neither H264 nor MP4V-ES is treated as H.265 here.
             _codec = args.StreamType switch { "H264" => RecordingCodec.H264, "MP4V-ES" => RecordingCodec.Mpeg4, _ => RecordingCodec.H265 };
             _buffer.Codec = _codec;
             switch (args.StreamConfigurationData)

@@ -289,6 +289,7 @@ public sealed class VideoRecorder : IDisposable
             _writer?.Dispose();
             _writer = null;
             _file = null;
+            StreamInfo = null;
         }
     }
 
@@ -386,7 +387,7 @@ public sealed class VideoRecorder : IDisposable
     ///     straight from RTP rather than the writer's sample list.
     /// </summary>
     public TimeSpan TakenDuration => _haveFirstRtp
-        ? TimeSpan.FromSeconds(((int)(_lastRtp - _firstRtp) + (double)_lastSpacing) / 90_000.0)
+        ? TimeSpan.FromSeconds(((_lastRtp - _firstRtp) + (double)_lastSpacing) / 90_000.0)
         : Duration;
 
     private void PushSample(byte[] sample, bool isKeyFrame, uint rtpTimestamp)

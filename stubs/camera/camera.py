@@ -2,9 +2,10 @@
 """Stand-in for an IP camera, for tests and tries on this machine (no real camera here).
 
 RTSP side: Debian's GStreamer RTSP server plays a live, moving test picture at
-rtsp://127.0.0.1:PORT/h264 (and /h265), RTP interleaved over TCP with RTCP sender reports,
-optionally with G.711 A-law audio, behind a Digest (or Basic) login; with --tls it serves RTSPS
-(rtsps://) with a self-signed certificate made at start. ONVIF side (onvif.py): SOAP
+rtsp://127.0.0.1:PORT/h264 (and /h265, and /jpeg as a camera sending JPEG pictures), RTP
+interleaved over TCP with RTCP sender reports, optionally with G.711 A-law audio, behind a
+Digest (or Basic) login; with --tls it serves RTSPS (rtsps://) with a self-signed certificate
+made at start. ONVIF side (onvif.py): SOAP
 over HTTP on --onvif-port, which is also the camera's web page. Run with Debian's python (it has gi):
 
     /usr/bin/python3 stubs/camera/camera.py --rtsp-port 8554 --onvif-port 8080 --user admin --password secret [--audio] [--tls]
@@ -27,6 +28,7 @@ VIDEO = {
             "! video/x-h264,profile=baseline ! rtph264pay name=pay0 pt=96 config-interval=-1",
     "h265": "x265enc tune=zerolatency speed-preset=ultrafast key-int-max=15 bitrate=512 "
             "! rtph265pay name=pay0 pt=96 config-interval=-1",
+    "jpeg": "videoconvert ! video/x-raw,format=I420 ! jpegenc ! rtpjpegpay name=pay0 pt=26",
 }
 AUDIO = ("audiotestsrc is-live=true wave=sine freq=440 ! audio/x-raw,rate=8000,channels=1 "
          "! alawenc ! rtppcmapay name=pay1 pt=8")

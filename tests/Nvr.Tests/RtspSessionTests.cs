@@ -98,6 +98,7 @@ public class RtspSessionTests : IClassFixture<RtspSessionTests.Camera>
     [Theory]
     [InlineData("h264", "wrong", DisconnectReason.AuthenticationFailed)]
     [InlineData("nothing", CameraStandIn.Password, DisconnectReason.NotFound)]
+    [InlineData("jpeg", CameraStandIn.Password, DisconnectReason.NoSupportedMedia)]
     public void Refusal_IsReportedWithItsReason_AndNotRetried(string path, string password, DisconnectReason reason)
     {
         using var session = new RtspSession(_camera.Url(path), CameraStandIn.User, password);

@@ -65,8 +65,9 @@ public sealed partial class OnvifEventListener : IDisposable
 
 	XDocument Post(string url, string envelope, TimeSpan timeout) {
 		// The listener's stop aborts the request instead of adding up to the
-		// whole timeout to the wait.
-		using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+		// whole timeout to the wait. A request made once stopped - the last
+		// unsubscribe - is held to its timeout alone, so it is still sent.
+		using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.IsCancellationRequested ? CancellationToken.None : _stop.Token);
 		stop.CancelAfter(timeout);
 		return OnvifSoapClient.Post(_http, url, envelope, stop.Token);
 	}

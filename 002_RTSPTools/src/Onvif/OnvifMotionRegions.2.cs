@@ -31,7 +31,7 @@ public static class OnvifMotionRegions
     /// the model does not name.
     /// </summary>
     private static MotionRegionSet Read(OnvifSoapClient c,
-        out List<XElement> rules, out Space space)
+        out List<XElement> rules, out Space space, Space? known = null)
     {
         if (c.ServicePath("http://www.onvif.org/ver20/analytics/wsdl") == null)
             throw new NotSupportedException("The camera does not offer ONVIF analytics.");
@@ -71,7 +71,7 @@ public static class OnvifMotionRegions
         }
         catch (InvalidOperationException) { max = Math.Max(1, rules.Count); }
 
-        space = SpaceOf(c, rules);
+        space = known ?? SpaceOf(c, rules);
         var (mfr, model) = OnvifAnalytics.DeviceInformation(c);
         var set = new MotionRegionSet
         {
@@ -178,8 +178,9 @@ public static class OnvifMotionRegions
                 + string.Concat(newRules.Select(OnvifAnalytics.Xml)) + "</CreateRules>");
 
         // The camera may accept a call yet store something else, so the set is read back and
-        // compared rather than trusted.
-        MotionRegionSet back = Read(c);
+        // compared rather than trusted - in the frame it was written in, which a camera without
+        // bounds would otherwise have guessed anew from the smaller extent just written.
+        MotionRegionSet back = Read(c, out _, out _, space);
         var missing = new List<string>();
         if (back.Regions.Count != wanted.Regions.Count)
             missing.Add($"{back.Regions.Count} region(s), not {wanted.Regions.Count}");
