@@ -42,8 +42,8 @@ public sealed record SpeakerInfo(int Outputs, bool BackChannel, string? Codecs, 
     public string CodecSummary()
     {
         List<(string Name, List<int> Rates)> groups = new();
-        // Blank entries are dropped. A list with no entries yields an empty string.
-        foreach (var codec in Codecs!.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        // Blank entries are dropped. A list with no entries, or none at all, yields an empty string.
+        foreach (var codec in (Codecs ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
         {
             var parts = codec.Split('/');
             string name = parts[0].ToUpperInvariant() switch

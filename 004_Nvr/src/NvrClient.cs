@@ -270,7 +270,7 @@ public sealed class NvrClient : IDisposable
             if (reply is { Item1: 1 })
                 cameras = JsonSerializer.Deserialize<CameraListMessage>(reply.Value.Item2, Protocol.Json);
         }
-        catch (IOException) { /* read overran the connection timeout or the TLS stream broke: treated as a refusal */ }
+        catch (Exception ex) when (ex is IOException or JsonException) { /* read overran the connection timeout, the TLS stream broke or the reply was unreadable: treated as a refusal */ }
 
         // A null reply, a reply of another kind or a JSON reply of another type all end the same
         // way, because the NVR gives no reason when it closes the connection.

@@ -89,8 +89,10 @@ public sealed class NvrRecordings : IDisposable
                                 if (type == "error")
                                     throw new NvrException(doc.RootElement.TryGetProperty("message", out var r)
                                         ? r.GetString() ?? "" : "The NVR refused the request.");
-                                return doc.Deserialize<T>(Protocol.Json)
-                                    ?? throw new NvrException("The NVR's reply was empty.");
+                                // A reply that does not fit T is reported, not taken for a lost
+                                // connection: this one is back in the pool and the exchange is over.
+                                try { return doc.Deserialize<T>(Protocol.Json) ?? throw new NvrException("The NVR's reply was empty."); }
+                                catch (JsonException ex) { throw new NvrException("The NVR's reply could not be read: " + ex.Message); }
                         }
                     }
                 }
@@ -184,15 +186,19 @@ public sealed class NvrRecordings : IDisposable
                                             onStart?.Invoke(doc.Deserialize<StreamStartMessage>(Protocol.Json)!);
                                             break;
                                         case "streamEnd":
+                                            // The cancellation is let go of first, so it cannot
+                                            // close a connection that is back in the pool.
+                                            cancellation.Dispose();
                                             Give(connection);
                                             // Null means the recording ended normally. The
                                             // connection went back to the pool first because the
                                             // exchange ended on a frame boundary.
                                             return null!;
                                         case "error":
+                                            cancellation.Dispose();
                                             Give(connection);
                                             return doc.RootElement.TryGetProperty("message", out var r)
-                                                ? r.GetString()! : "The NVR refused.";
+                                                ? r.GetString() ?? "The NVR refused." : "The NVR refused.";
                                     }
                                 break;
                         }

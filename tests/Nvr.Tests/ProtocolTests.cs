@@ -62,6 +62,14 @@ public class ProtocolTests
     }
 
     [Fact]
+    public void Speaker_IsDescribed_WithOrWithoutItsBackChannelCodecs()
+    {
+        Assert.Equal("1 audio output, talk-down over the ONVIF back channel (G.711 A-law at 8 kHz)",
+            new SpeakerInfo(1, true, "PCMA/8000", true).Describe());
+        Assert.Equal("2 audio outputs, talk-down over the ONVIF back channel ()", new SpeakerInfo(2, true, null, false).Describe());
+    }
+
+    [Fact]
     public void UpdateManifest_IsRefusedUnlessItsSignatureChecksAgainstThePinnedKey()
     {
         var manifest = new UpdateManifest { Version = "9.9.9", File = "nvr.msi", Size = 1, Sha256 = "00", PublishedUtc = DateTime.UtcNow };
