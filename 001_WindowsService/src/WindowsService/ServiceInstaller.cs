@@ -74,7 +74,9 @@ public class ServiceInstaller
         ps.RedirectStandardOutput = true;
         ps.RedirectStandardError = true;
         Process process = Process.Start(ps);
-        // sc is not waited on. This sleep gives it time to register before the lookup.
+        // sc is waited on, so the service is registered before the lookup however busy the
+        // machine is; the sleep gives the service manager a moment more.
+        process.WaitForExit();
         System.Threading.Thread.Sleep(1000);
         ServiceController service = GetService(serviceName, ".");
         if (service != null)

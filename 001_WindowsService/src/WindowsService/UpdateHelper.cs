@@ -67,7 +67,7 @@ internal static class UpdateHelper {
         void Log(string line) {
             // Logging must never stop a move or put it into a fallback path.
             try { File.AppendAllText(logFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {line}{Environment.NewLine}"); }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         Log($"Update helper {typeof(UpdateHelper).Assembly.GetName().Version} (pid {Environment.ProcessId}) from {self}: replacing {target}");
 
