@@ -26,6 +26,8 @@ public class PtzTunnelTests : IClassFixture<NvrUnderTest>
     {
         using var carl = As("carl");
         Ptz<PtzMessage>(carl, "move", pan: 0.5);
+        // A home asked for before the move has gone drops it, so the move is seen first.
+        NvrUnderTest.Until(() => _nvr.Camera.Control("/calls").Contains("ContinuousMove PanTilt=0.5,0 Zoom=0\n"));
         Ptz<PtzMessage>(carl, "stop");
         Ptz<PtzMessage>(carl, "home");
         var saved = Ptz<PtzMessage>(carl, "savePreset", name: "Gate").Action.Split(' ')[1];
