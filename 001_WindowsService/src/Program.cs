@@ -55,12 +55,10 @@ internal class Program
                     "deploy/nvr.service with systemd (see the comments in it).");
                 return 1;
             }
-            // These name and description strings must stay the same as Worker.ServiceName and
-            // Worker.Description. Otherwise the host registers under a name other than the
-            // installed service's.
-            var installer = new ServiceInstaller("Ledger NVR", "Ledger Video NVR",
+            // Installed under Worker's names, so the host registers under the installed service's name.
+            var installer = new ServiceInstaller(Worker.ServiceName, Worker.DisplayName,
                 ServiceInstaller.StartMode.Automatic,
-                "Records cameras and serves live and recorded video to the viewer.");
+                Worker.Description);
             // When both switches are present, /install wins.
             if (args.Contains("/install", StringComparer.OrdinalIgnoreCase))
                 installer.Install();

@@ -41,8 +41,7 @@ public class ServiceInstaller
     private ServiceController GetService(string serviceName, string machineName)
     {
         ServiceController[] services = ServiceController.GetServices(machineName);
-        var service = services.FirstOrDefault(s => s.ServiceName == serviceName);
-        return service;
+        return services.FirstOrDefault(s => s.ServiceName == serviceName);
     }
 
     /// <summary>
@@ -87,7 +86,7 @@ public class ServiceInstaller
             ps.UseShellExecute = false;
             ps.RedirectStandardOutput = true;
             ps.RedirectStandardError = true;
-            Process process2 = Process.Start(ps);
+            Process.Start(ps);
 
             if (startService)
             {
@@ -137,7 +136,7 @@ public class ServiceInstaller
         }
 
         Console.WriteLine("Removing " + serviceName + " from this system...");
-        Process process = Process.Start(new ProcessStartInfo()
+        Process.Start(new ProcessStartInfo()
         {
             FileName = "sc",
             Arguments = "delete \"" + serviceName + "\"",
