@@ -398,9 +398,9 @@ public sealed class EncodedFrameBuffer
     {
         lock (_sync)
         {
-            var seq = new List<EncodedFrame>();
+            var frames = new List<EncodedFrame>();
             if (_frames.Count == 0)
-                return seq;
+                return frames;
 
             var newestTimestamp = _frames.Last!.Value.RtpTimestamp;
             // This is the window length in RTP ticks. Example: 3 s at 90 kHz gives 270000.
@@ -416,7 +416,7 @@ public sealed class EncodedFrameBuffer
 
                 // The distance from the newest frame uses uint wraparound, the same way
                 // BufferedDuration does.
-                if ((long)(newestTimestamp - node.Value.RtpTimestamp) < windowStart)
+                if (newestTimestamp - node.Value.RtpTimestamp < windowStart)
                 {
                     // プリロール窓内の最初のキーフレーム。
                     if (start is null)
@@ -431,12 +431,12 @@ public sealed class EncodedFrameBuffer
             }
 
             if (start is null)
-                return seq;
+                return frames;
 
             for (var node = start; node is not null; node = node.Next)
-                seq.Add(node.Value);
+                frames.Add(node.Value);
 
-            return seq;
+            return frames;
         }
     }
 
@@ -491,10 +491,10 @@ public sealed class EncodedFrameBuffer
             // The check looks at the next key frame, not at the head. The head's group is dropped
             // only once the following group, too, is older than the retention time, so at least
             // one full retention period stays available from a key frame.
-            var beyondRetention = (long)(newestTimestamp - nextKeyFrame.Value.RtpTimestamp) >= retentionTimestamp;
-            var overFragmentingThreshold = _bytes > MaxBytes;
+            var beyondRetention = newestTimestamp - nextKeyFrame.Value.RtpTimestamp >= retentionTimestamp;
+            var overMaxBytes = _bytes > MaxBytes;
 
-            if (!beyondRetention && !overFragmentingThreshold)
+            if (!beyondRetention && !overMaxBytes)
                 break;
 
             // This removes everything before nextKeyFrame, leaving that key frame at the head for

@@ -1093,14 +1093,14 @@ namespace RTSPTools
 
             // Buffered before anything else, so a subscriber can pick it up and recording can start
             // from a key frame already held.
-            long sequence = _buffer.Append(e.Data, (uint)e.RtpTimestamp, out bool isKeyFrame);
+            long sequence = _buffer.Append(e.Data, e.RtpTimestamp, out bool isKeyFrame);
             SignalSubscribers();
 
             if (Trace is { Enabled: true } probe)
             {
                 int bytes = 0;
                 foreach (var nal in e.Data) bytes += nal.Length;
-                probe.Mark(TraceStage.Arrived, (uint)e.RtpTimestamp, bytes, isKeyFrame);
+                probe.Mark(TraceStage.Arrived, e.RtpTimestamp, bytes, isKeyFrame);
             }
 
             lock (_recorderLock)
@@ -1109,12 +1109,12 @@ namespace RTSPTools
                 {
                     // Rotate before submitting, so the key frame that triggered the boundary
                     // becomes the first sample of the new file rather than the last of the old.
-                    RotateIfDue(isKeyFrame, sequence, (uint)e.RtpTimestamp);
+                    RotateIfDue(isKeyFrame, sequence, e.RtpTimestamp);
 
                     // Frames already flushed as pre-roll have sequences at or below the cutoff and
                     // are skipped here.
                     if (_recorder != null && sequence > _recordFromSequence)
-                        _recorder.Submit(e.Data, (uint)e.RtpTimestamp);
+                        _recorder.Submit(e.Data, e.RtpTimestamp);
                 }
                 catch (Exception ex)
                 {
@@ -1128,7 +1128,7 @@ namespace RTSPTools
             // Arrival delta includes network jitter, TCP buffering and backpressure; the RTP
             // timestamps are the source's own clock. Larger gaps than this mean the stream
             // stopped and restarted, so the estimate is left alone rather than corrupted.
-            uint ts = (uint)e.RtpTimestamp;
+            uint ts = e.RtpTimestamp;
             if (_haveLastRtpTimestamp)
             {
                 uint delta = unchecked(ts - _lastRtpTimestamp);

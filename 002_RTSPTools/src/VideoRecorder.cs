@@ -268,7 +268,7 @@ public sealed class VideoRecorder : IDisposable
                 // The last held sample has no following timestamp, so it gets the fallback
                 // duration. At least one tick is kept, since a zero-length sample would be
                 // invalid. For example, 40 ms gives 3,600 ticks.
-                var fallback = (uint)(_options.FallbackFrameDuration.TotalSeconds * 90_000.0);
+                var fallback = (uint)(_options.FallbackFrameDuration.TotalSeconds * FragmentedMp4Writer.VideoTimescale);
                 _fragment.Add(new Mp4Sample(_heldSampleData, Math.Max(1u, fallback), _heldSampleIsKeyFrame));
                 _hasHeldSample = false;
                 _heldSampleData = null;
@@ -387,7 +387,7 @@ public sealed class VideoRecorder : IDisposable
     ///     straight from RTP rather than the writer's sample list.
     /// </summary>
     public TimeSpan TakenDuration => _haveFirstRtp
-        ? TimeSpan.FromSeconds(((_lastRtp - _firstRtp) + (double)_lastSpacing) / 90_000.0)
+        ? TimeSpan.FromSeconds(((_lastRtp - _firstRtp) + (double)_lastSpacing) / FragmentedMp4Writer.VideoTimescale)
         : Duration;
 
     private void PushSample(byte[] sample, bool isKeyFrame, uint rtpTimestamp)
@@ -422,8 +422,8 @@ public sealed class VideoRecorder : IDisposable
             // Ten seconds is 900,000 ticks. A zero gap (same timestamp) or anything beyond that is
             // replaced by the fallback frame duration, so one bad timestamp cannot stretch a
             // sample.
-            if (delta == 0 || delta > 10 * 90_000) // safety fallback
-                delta = (uint)(_options.FallbackFrameDuration.TotalSeconds * 90_000.0);
+            if (delta == 0 || delta > 10 * FragmentedMp4Writer.VideoTimescale) // safety fallback
+                delta = (uint)(_options.FallbackFrameDuration.TotalSeconds * FragmentedMp4Writer.VideoTimescale);
 
             _fragment.Add(new Mp4Sample(_heldSampleData, delta, _heldSampleIsKeyFrame));
             _fragmentTicks += delta;
@@ -436,7 +436,7 @@ public sealed class VideoRecorder : IDisposable
         _heldSampleRtpTimestamp = rtpTimestamp;
         _hasHeldSample = true;
 
-        var target = (uint)(_options.FragmentDuration.TotalSeconds * 90_000.0);
+        var target = (uint)(_options.FragmentDuration.TotalSeconds * FragmentedMp4Writer.VideoTimescale);
         // Fragments are only cut just before a key frame, so each fragment starts with one. The
         // key frame just received is held, not added, so it opens the next fragment.
         if (isKeyFrame && _fragment.Count > 0 && _fragmentTicks >= target)

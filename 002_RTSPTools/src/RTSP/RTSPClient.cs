@@ -397,7 +397,7 @@ public sealed class RTSPClient
                 Interlocked.Increment(ref _rtcpSenderReports);
                 uint Word(int i) => (uint)((packet[i] << 24) | (packet[i + 1] << 16) | (packet[i + 2] << 8) | packet[i + 3]);
                 var ssrc = Word(at + 4);
-                var clock = NtpEpoch.AddTicks((long)Word(at + 8) * TimeSpan.TicksPerSecond
+                var clock = NtpEpoch.AddTicks(Word(at + 8) * TimeSpan.TicksPerSecond
                                               + (long)((ulong)Word(at + 12) * TimeSpan.TicksPerSecond >> 32));
                 var rtp = Word(at + 16);
                 _rtcpLastSender = $"{(video ? "video" : "audio")} SSRC 0x{ssrc:X8}, rtp {rtp}, ntp {clock:O}";
