@@ -141,10 +141,10 @@ public sealed class NvrClient : IDisposable
 
                 // The 1 MiB limit applies to the login reply only; RequestRaw allows 16 MiB for
                 // later replies.
-                var reply = Protocol.ReadFrame(tls, 1 << 20);
+                var reply = Protocol.ReadFrame(tls, Protocol.MaxJsonFrame);
                 // Only a frame of kind 1 can hold the cameras message. Anything else, or a frame
                 // that is null, counts as a refusal.
-                var answer = reply is { Item1: 1 } ? Deserialize(reply.Value.Item2) : null;
+                var answer = reply is { Kind: 1 } ? Deserialize(reply.Value.Payload) : null;
                 if (answer != null)
                 {
                     // "unchanged" refers to the list that was sent with the token, so that is the list used; anything
@@ -266,9 +266,9 @@ public sealed class NvrClient : IDisposable
             // Only the password login asks for a session token. Token logins send WantToken:
             // false.
             Protocol.WriteJson(tls, new LoginRequest("login", user, password, null, WantToken: true));
-            var reply = Protocol.ReadFrame(tls, 1 << 20);
-            if (reply is { Item1: 1 })
-                cameras = JsonSerializer.Deserialize<CameraListMessage>(reply.Value.Item2, Protocol.Json);
+            var reply = Protocol.ReadFrame(tls, Protocol.MaxJsonFrame);
+            if (reply is { Kind: 1 })
+                cameras = JsonSerializer.Deserialize<CameraListMessage>(reply.Value.Payload, Protocol.Json);
         }
         catch (Exception ex) when (ex is IOException or JsonException) { /* read overran the connection timeout, the TLS stream broke or the reply was unreadable: treated as a refusal */ }
 
@@ -319,19 +319,19 @@ public sealed class NvrClient : IDisposable
                 while (true)
                 {
                     // A reply may be up to 16 MiB, so a large camera list or configuration fits.
-                    var frame = Protocol.ReadFrame(_tls, 1 << 24);
+                    var frame = Protocol.ReadFrame(_tls, Protocol.MaxReplyFrame);
                     if (frame == null)
                         throw new IOException("The NVR closed the connection.");
-                    if (frame.Value.Item1 != 1)
+                    if (frame.Value.Kind != 1)
                         continue;
                     // A kind-1 payload that is not valid JSON throws JsonException here. It is not
                     // caught below, so the caller gets it while the connection stays open.
-                    var doc = JsonDocument.Parse(frame.Value.Item2);
+                    var doc = JsonDocument.Parse(frame.Value.Payload);
                     var type = Protocol.TypeOf(doc);
                     if (type == "pong") { doc.Dispose(); continue; }
                     if (type == "error")
                     {
-                        string message = doc.RootElement.TryGetProperty("message", out var m2) ? m2.GetString() ?? "" : "";
+                        string message = doc.RootElement.TryGetProperty("message", out var text) ? text.GetString() ?? "" : "";
                         doc.Dispose();
                         throw new NvrException(message.Length > 0 ? message : "The NVR refused the request.");
                     }
@@ -384,7 +384,7 @@ public sealed class NvrClient : IDisposable
                 Protocol.WriteJson(_tls, new SimpleMessage("ping"));
                 // Any frame counts as the reply, and its content is not checked. Only a closed
                 // stream ends the connection.
-                if (Protocol.ReadFrame(_tls, 1 << 20) == null)
+                if (Protocol.ReadFrame(_tls, Protocol.MaxJsonFrame) == null)
                     Close();
             }
             catch (Exception) { Close(); }

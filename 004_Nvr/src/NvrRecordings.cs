@@ -72,12 +72,12 @@ public sealed class NvrRecordings : IDisposable
                     Protocol.WriteJson(connection.Tls, request);
                     while (true)
                     {
-                        var frame = Protocol.ReadFrame(connection.Tls, 1 << 20);
+                        var frame = Protocol.ReadFrame(connection.Tls, Protocol.MaxJsonFrame);
                         if (frame == null)
                             throw new IOException("The NVR closed the connection.");
-                        if (frame.Value.Item1 != 1)
+                        if (frame.Value.Kind != 1)
                             continue;
-                        using var doc = JsonDocument.Parse(frame.Value.Item2);
+                        using var doc = JsonDocument.Parse(frame.Value.Payload);
                         switch (Protocol.TypeOf(doc))
                         {
                             case "pong":
@@ -150,36 +150,36 @@ public sealed class NvrRecordings : IDisposable
                     while (true)
                     {
                         // 32 MiB per frame, so a large key frame still fits.
-                        var frame = Protocol.ReadFrame(connection.Tls, 32 << 20);
+                        var frame = Protocol.ReadFrame(connection.Tls, NvrStream.MaxVideoFrame);
                         if (frame == null)
                             throw new IOException("The NVR closed the connection.");
                         // Any frame counts, including JSON such as streamStart. From this point a
                         // retry would repeat output the caller has already seen.
                         receivedMedia = true;
-                        switch (frame.Value.Item1)
+                        switch (frame.Value.Kind)
                         {
                             case 2:
                                 // 21 bytes of header: 1, then 8 big-endian, then 4, then 8. A
                                 // shorter frame is skipped and not treated as an error.
-                                if (frame.Value.Item2.Length >= 21)
-                                    onFrame(new NvrVideoFrame(frame.Value.Item2[0],
-                                        System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Item2.AsSpan(1)),
-                                        System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Item2.AsSpan(9)),
-                                        System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Item2.AsSpan(13)),
-                                        frame.Value.Item2.AsSpan(21)));
+                                if (frame.Value.Payload.Length >= 21)
+                                    onFrame(new NvrVideoFrame(frame.Value.Payload[0],
+                                        System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(1)),
+                                        System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(9)),
+                                        System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(13)),
+                                        frame.Value.Payload.AsSpan(21)));
                                 break;
                             case 3:
                                 // 17 bytes of header: 1, then 4, then 8, then 4 big-endian. Audio
                                 // frames are dropped when no handler was given.
-                                if (onAudio != null && frame.Value.Item2.Length >= 17)
-                                    onAudio(new NvrAudioFrame(frame.Value.Item2[0],
-                                        System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Item2.AsSpan(1)),
-                                        System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Item2.AsSpan(5)),
-                                        System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Item2.AsSpan(13)),
-                                        frame.Value.Item2.AsSpan(17)));
+                                if (onAudio != null && frame.Value.Payload.Length >= 17)
+                                    onAudio(new NvrAudioFrame(frame.Value.Payload[0],
+                                        System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(1)),
+                                        System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(5)),
+                                        System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(13)),
+                                        frame.Value.Payload.AsSpan(17)));
                                 break;
                             case 1:
-                                using (var doc = JsonDocument.Parse(frame.Value.Item2))
+                                using (var doc = JsonDocument.Parse(frame.Value.Payload))
                                     switch (Protocol.TypeOf(doc))
                                     {
                                         case "streamStart":

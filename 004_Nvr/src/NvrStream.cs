@@ -105,11 +105,11 @@ public sealed class NvrStream : IDisposable
         // Recorded after the dial succeeds, so only a host that accepted these credentials and
         // this certificate check is kept in the spare pool.
         NvrSpareConnections.Used(host, port, user, password, trustCertificate);
-        var opened2 = Request(tcp, tls, fingerprint, cameras, user, cameraId, request,
+        var dialed = Request(tcp, tls, fingerprint, cameras, user, cameraId, request,
                               fromSpare: false, alreadySent: sentStart != null);
-        opened2.OpenInfo = (sentStart != null ? "session token, request sent with the login" : "new connection")
+        dialed.OpenInfo = (sentStart != null ? "session token, request sent with the login" : "new connection")
                          + $", {clock.ElapsedMilliseconds} ms";
-        return opened2;
+        return dialed;
     }
 
     /// <summary>
