@@ -322,9 +322,9 @@ public sealed partial class NvrServer : IDisposable
                     return Refuse("too slow");
 
                 _client.ReceiveTimeout = frameTimeout;
-                // The login frame is limited to 4096 bytes. A longer one raises
+                // The login frame is limited to MaxPreLoginFrame, 4096 bytes. A longer one raises
                 // InvalidDataException, which is refused below.
-                var frame = Protocol.ReadFrame(_tls, maxLength: 4096);
+                var frame = Protocol.ReadFrame(_tls, maxLength: Protocol.MaxPreLoginFrame);
                 // A connection closed before any frame just ends, without a refusal or a counted
                 // failure.
                 if (frame is null) return false;

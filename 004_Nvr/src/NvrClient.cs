@@ -144,7 +144,7 @@ public sealed class NvrClient : IDisposable
                 var reply = Protocol.ReadFrame(tls, Protocol.MaxJsonFrame);
                 // Only a frame of kind 1 can hold the cameras message. Anything else, or a frame
                 // that is null, counts as a refusal.
-                var answer = reply is { Kind: 1 } ? Deserialize(reply.Value.Payload) : null;
+                var answer = reply is { Kind: Protocol.KindJson } ? Deserialize(reply.Value.Payload) : null;
                 if (answer != null)
                 {
                     // "unchanged" refers to the list that was sent with the token, so that is the list used; anything
@@ -267,7 +267,7 @@ public sealed class NvrClient : IDisposable
             // false.
             Protocol.WriteJson(tls, new LoginRequest("login", user, password, null, WantToken: true));
             var reply = Protocol.ReadFrame(tls, Protocol.MaxJsonFrame);
-            if (reply is { Kind: 1 })
+            if (reply is { Kind: Protocol.KindJson })
                 cameras = JsonSerializer.Deserialize<CameraListMessage>(reply.Value.Payload, Protocol.Json);
         }
         catch (Exception ex) when (ex is IOException or JsonException) { /* read overran the connection timeout, the TLS stream broke or the reply was unreadable: treated as a refusal */ }
@@ -322,7 +322,7 @@ public sealed class NvrClient : IDisposable
                     var frame = Protocol.ReadFrame(_tls, Protocol.MaxReplyFrame);
                     if (frame == null)
                         throw new IOException("The NVR closed the connection.");
-                    if (frame.Value.Kind != 1)
+                    if (frame.Value.Kind != Protocol.KindJson)
                         continue;
                     // A kind-1 payload that is not valid JSON throws JsonException here. It is not
                     // caught below, so the caller gets it while the connection stays open.

@@ -206,7 +206,7 @@ public static class NvrSpareConnections
                 if (frame is not { } f) return null;
                 // Only type-1 frames are parsed as JSON; other frames that come in before the pong
                 // are skipped.
-                if (f.Kind != 1) continue;
+                if (f.Kind != Protocol.KindJson) continue;
                 using var document = JsonDocument.Parse(f.Payload); if (Protocol.TypeOf(document) == "pong") return s with { PingedUtc = DateTime.UtcNow };
             }
         }
@@ -234,7 +234,7 @@ public static class NvrSpareConnections
                         ?? throw new System.IO.IOException("The NVR closed the spare connection.");
             // Skips null and non-JSON frames; any JSON message other than cameras or error is also
             // ignored until one of those arrives.
-            if (frame is not { Kind: 1 }) continue;
+            if (frame is not { Kind: Protocol.KindJson }) continue;
             using var document = JsonDocument.Parse(frame.Payload);
             switch (Protocol.TypeOf(document))
             {

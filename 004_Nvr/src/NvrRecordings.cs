@@ -75,7 +75,7 @@ public sealed class NvrRecordings : IDisposable
                         var frame = Protocol.ReadFrame(connection.Tls, Protocol.MaxJsonFrame);
                         if (frame == null)
                             throw new IOException("The NVR closed the connection.");
-                        if (frame.Value.Kind != 1)
+                        if (frame.Value.Kind != Protocol.KindJson)
                             continue;
                         using var doc = JsonDocument.Parse(frame.Value.Payload);
                         switch (Protocol.TypeOf(doc))
@@ -158,7 +158,7 @@ public sealed class NvrRecordings : IDisposable
                         receivedMedia = true;
                         switch (frame.Value.Kind)
                         {
-                            case 2:
+                            case Protocol.KindVideo:
                                 // 21 bytes of header: 1, then 8 big-endian, then 4, then 8. A
                                 // shorter frame is skipped and not treated as an error.
                                 if (frame.Value.Payload.Length >= 21)
@@ -168,7 +168,7 @@ public sealed class NvrRecordings : IDisposable
                                         System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(13)),
                                         frame.Value.Payload.AsSpan(21)));
                                 break;
-                            case 3:
+                            case Protocol.KindAudio:
                                 // 17 bytes of header: 1, then 4, then 8, then 4 big-endian. Audio
                                 // frames are dropped when no handler was given.
                                 if (onAudio != null && frame.Value.Payload.Length >= 17)
@@ -178,7 +178,7 @@ public sealed class NvrRecordings : IDisposable
                                         System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(13)),
                                         frame.Value.Payload.AsSpan(17)));
                                 break;
-                            case 1:
+                            case Protocol.KindJson:
                                 using (var doc = JsonDocument.Parse(frame.Value.Payload))
                                     switch (Protocol.TypeOf(doc))
                                     {

@@ -138,7 +138,7 @@ public sealed class NvrStream : IDisposable
                     ?? throw new NvrException("The NVR closed the connection before the video started.");
                 // Only type 1 frames carry JSON; video or audio arriving before streamStart is
                 // dropped.
-                if (frame.Kind != 1)
+                if (frame.Kind != Protocol.KindJson)
                     continue;
                 using var doc = JsonDocument.Parse(frame.Payload);
                 switch (Protocol.TypeOf(doc))
@@ -195,7 +195,7 @@ public sealed class NvrStream : IDisposable
                 if (frame is null)
                     return _closed ? "Stopped." : "The NVR closed the connection.";
                 var (type, bytes) = frame.Value;
-                if (type == 3)
+                if (type == Protocol.KindAudio)
                 {
                     // An audio frame has a 17 byte head before its data.
                     if (onAudio != null && bytes.Length > 17)
@@ -206,7 +206,7 @@ public sealed class NvrStream : IDisposable
                                                   bytes.AsSpan(17)));
                     continue;
                 }
-                if (type == 1)
+                if (type == Protocol.KindJson)
                 {
                     using var doc = JsonDocument.Parse(bytes);
                     switch (Protocol.TypeOf(doc))

@@ -35,7 +35,7 @@ public sealed class NvrTunnel : IDisposable
         try
         {
             Protocol.WriteJson(tls, new TunnelRequest("tunnel", cameraId, cameraPort));
-            var reply = Protocol.ReadFrame(tls, 1024 * 1024)
+            var reply = Protocol.ReadFrame(tls, Protocol.MaxJsonFrame)
                         ?? throw new NvrException("The NVR closed the connection.");
             using var doc = JsonDocument.Parse(reply.Payload);
             // Any reply that is not an error is read as the tunnel opening; its type is not
