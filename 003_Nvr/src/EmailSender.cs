@@ -143,7 +143,7 @@ public sealed class EmailSender : IDisposable
 
     private void SendAlarm(Mail m)
     {
-        byte[]? jpeg = null;
+        byte[]? jpeg;
         EmailSettings settings;
         string password;
         string nvr;

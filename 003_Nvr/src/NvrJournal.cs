@@ -265,7 +265,7 @@ public sealed class NvrJournal : IDisposable
         {
             if (_disposed) return (0, null);
             using var cmd = Command(
-                "SELECT COALESCE(SUM(bytes), 0), MIN(start_utc) FROM recordings WHERE substr(path, 1, length($root)) = $root COLLATE NOCASE;",
+                "SELECT COALESCE(SUM(bytes), 0), MIN(start_utc) FROM recordings WHERE " + UnderRoot + ";",
                 ("$root", Prefix(root)));
             using var reader = cmd.ExecuteReader();
             // An aggregate query always yields one row. With no matches, COALESCE turns SUM into 0

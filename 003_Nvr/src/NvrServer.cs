@@ -945,16 +945,16 @@ public sealed partial class NvrServer : IDisposable
             var checkers = new Dictionary<string, RecordedCheck>(StringComparer.OrdinalIgnoreCase);
             foreach (var cameraEvents in events.GroupBy(e => e.Camera, StringComparer.OrdinalIgnoreCase))
             {
-                var from2 = cameraEvents.Min(e => e.StartUtc);
+                var eventsFrom = cameraEvents.Min(e => e.StartUtc);
                 // An event still going on counts as reaching now.
-                var to2 = cameraEvents.Max(e => e.EndUtc ?? now);
+                var eventsTo = cameraEvents.Max(e => e.EndUtc ?? now);
                 var camera = _server._cameras.Find(cameraEvents.Key);
                 // The earliest start among the profiles' files still being written stands for the
                 // running recording. Null means none is being written.
                 var current = camera?.Profiles.Select(p => p.CurrentRecording)
                                       .OfType<JournalRecording>().Min(f => (DateTime?)f.StartUtc);
                 checkers[cameraEvents.Key] = new RecordedCheck(
-                    journal.Recordings(cameraEvents.Key, null, from2, to2), current);
+                    journal.Recordings(cameraEvents.Key, null, eventsFrom, eventsTo), current);
             }
 
             // Every event's camera has an entry in checkers, since it was built from the same

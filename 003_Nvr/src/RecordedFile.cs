@@ -518,22 +518,22 @@ public sealed class RecordedFile : IDisposable
 		{
 			return false;
 		}
-		uint flags2 = BinaryPrimitives.ReadUInt32BigEndian(trun) & 0xFFFFFF;
+		uint trunFlags = BinaryPrimitives.ReadUInt32BigEndian(trun) & 0xFFFFFF;
 		int count = (int)BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(4));
 		int o = 8;
-		if ((flags2 & 0x000001) != 0) { dataOffset = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
+		if ((trunFlags & 0x000001) != 0) { dataOffset = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
 		uint firstFlags = defFlags;
-		bool hasFirst = (flags2 & 0x000004) != 0;
+		bool hasFirst = (trunFlags & 0x000004) != 0;
 		if (hasFirst)
 		{
 			firstFlags = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o));
 			o += 4;
 		}
 		int perSample = 0;
-		if ((flags2 & 0x000100) != 0) perSample += 4;
-		if ((flags2 & 0x000200) != 0) perSample += 4;
-		if ((flags2 & 0x000400) != 0) perSample += 4;
-		if ((flags2 & 0x000800) != 0) perSample += 4;
+		if ((trunFlags & 0x000100) != 0) perSample += 4;
+		if ((trunFlags & 0x000200) != 0) perSample += 4;
+		if ((trunFlags & 0x000400) != 0) perSample += 4;
+		if ((trunFlags & 0x000800) != 0) perSample += 4;
 		if (count < 0 || o > trun.Length || (perSample > 0 && count > (trun.Length - o) / perSample))
 		{
 			return false;
@@ -543,11 +543,11 @@ public sealed class RecordedFile : IDisposable
 			// The first sample may carry its own flags; the others take the tfhd defaults unless
 			// the trun gives per-sample flags.
 			uint duration = defDuration, size = defSize, sampleFlags = i == 0 && hasFirst ? firstFlags : defFlags;
-			if ((flags2 & 0x000100) != 0) { duration = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
-			if ((flags2 & 0x000200) != 0) { size = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
-			if ((flags2 & 0x000400) != 0) { sampleFlags = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
+			if ((trunFlags & 0x000100) != 0) { duration = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
+			if ((trunFlags & 0x000200) != 0) { size = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
+			if ((trunFlags & 0x000400) != 0) { sampleFlags = BinaryPrimitives.ReadUInt32BigEndian(trun.AsSpan(o)); o += 4; }
 			// The composition time offset is passed over; times here are decode times.
-			if ((flags2 & 0x000800) != 0) { o += 4; }
+			if ((trunFlags & 0x000800) != 0) { o += 4; }
 			// sample_is_non_sync_sample, the bit after the dependency ones.
 			bool keyframe = (sampleFlags & 0x00010000) == 0;
 			samples.Add((duration, size, keyframe));

@@ -435,7 +435,7 @@ public sealed class StorageKeeper : IDisposable
         }
         s.Problem = problem;
 
-        if (NvrStorage.Space(v.Path) is { } space) { s.DiskFree = space.Item1; s.DiskTotal = space.Item2; }
+        if (NvrStorage.Space(v.Path) is { } space) { s.DiskFree = space.Free; s.DiskTotal = space.Total; }
 
         if (_journal != null)
         {
