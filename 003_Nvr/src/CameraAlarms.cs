@@ -276,10 +276,10 @@ internal sealed class CameraAlarms
     {
         // The port is clamped into 1..65535 so the cast to ushort can't wrap. For example, 0
         // becomes 1.
-        using var http = new RTSPTools.Onvif.OnvifSoapClient(address, (ushort)Math.Clamp(port, 1, 65535), user, password);
-        http.Open();
-        var doc = http.Call(EventsNs, "EventPortType/GetEventPropertiesRequest",
-            "<GetEventProperties xmlns=\"" + EventsNs + "\"/>", http.ServicePath(EventsNs));
+        using var soap = new RTSPTools.Onvif.OnvifSoapClient(address, (ushort)Math.Clamp(port, 1, 65535), user, password);
+        soap.Open();
+        var doc = soap.Call(EventsNs, "EventPortType/GetEventPropertiesRequest",
+            "<GetEventProperties xmlns=\"" + EventsNs + "\"/>", soap.ServicePath(EventsNs));
 
         var topics = new List<AlarmTopicInfo>();
         var topicSet = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "TopicSet");

@@ -101,7 +101,7 @@ public sealed class CameraPtz
             _holderRank = rank;
             // The hold is five seconds from the latest claim, so an operator who keeps moving
             // keeps it; ticks are 100 ns, so this adds 50,000,000.
-            _holderUntilTicks = now + TimeSpan.FromMilliseconds(5000).Ticks;
+            _holderUntilTicks = now + TimeSpan.FromMilliseconds(PtzTiming.HoldMs).Ticks;
             return null;
         }
     }
@@ -323,7 +323,7 @@ public sealed class CameraPtz
             // The browser has stopped sending while the camera is still going, which is what a
             // connection that died in the middle of a move looks like.
             bool lost = moving && !mustStop
-                && DateTime.UtcNow.Ticks - sinceMove > TimeSpan.FromMilliseconds(900).Ticks;
+                && DateTime.UtcNow.Ticks - sinceMove > TimeSpan.FromMilliseconds(PtzTiming.WatchdogMs).Ticks;
 
             try
             {

@@ -224,7 +224,7 @@ public sealed class EmailSender : IDisposable
         {
             using var message = new MailMessage
             {
-                From = new MailAddress(s.FromAddress.Trim(), string.IsNullOrWhiteSpace(s.FromName) ? "Ledger Video" : s.FromName.Trim())
+                From = new MailAddress(s.FromAddress.Trim(), string.IsNullOrWhiteSpace(s.FromName) ? Product.Name : s.FromName.Trim())
             };
             // Blank entries are skipped. If every entry is blank, no recipient is added and the
             // send fails inside the try.

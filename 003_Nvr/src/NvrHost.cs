@@ -31,7 +31,7 @@ public sealed class NvrHost : IDisposable
     public void Start()
     {
         _log.LogInformation("{Product} '{Name}' starting as {Account}; configuration {Path}",
-            "Ledger Video NVR", Config.Name, Environment.UserDomainName + "\\" + Environment.UserName,
+            Product.NvrName, Config.Name, Environment.UserDomainName + "\\" + Environment.UserName,
             Path.Combine(Config.Directory, NvrConfig.FileName));
         // Runs before anything starts, so the server never accepts logins against a file that has
         // no admin user.
@@ -95,7 +95,7 @@ public sealed class NvrHost : IDisposable
 
     public void Dispose()
     {
-        _log.LogInformation("{Product} stopping", "Ledger Video NVR");
+        _log.LogInformation("{Product} stopping", Product.NvrName);
         // Teardown runs in the reverse order of Start: the server is stopped first so no new
         // requests arrive while cameras and storage close. The certificate is disposed last
         // because the server uses it.

@@ -591,9 +591,7 @@ public sealed partial class NvrServer : IDisposable
                 var ptz = c.Config.Ptz;
                 var info = ptz is null ? null
                     : new PtzInfo(ptz.PanTilt, ptz.Zoom, ptz.Home, ptz.MaxPresets != 0, _user.MayControlPtz(c.Id));
-                // The field is named armed, but it holds whether the camera makes no events at
-                // all.
-                var armed = MakesNoEvents(c);
+                var noEvents = MakesNoEvents(c);
                 var continuous = RecordsContinuously(c);
                 // Recorded audio is reported only when the main profile's codec is one the stream
                 // can carry.
@@ -601,7 +599,7 @@ public sealed partial class NvrServer : IDisposable
                 return new CameraInfo(c.Id, c.Name, c.Online, c.Recording,
                     c.Profiles.Select(p => new ProfileInfo(p.Name, p.Profile.Encoding, p.Profile.Width, p.Profile.Height,
                         p.Profile.FrameRate, p.IsMain, p.Connected, IsLive(c, p.Name))).ToList(),
-                    info, armed, continuous, audioRecorded, SpeakerFor(c.Config, _user));
+                    info, noEvents, continuous, audioRecorded, SpeakerFor(c.Config, _user));
             }).ToList();
 
             // The stamp is taken over the full list even when only the stamp is sent.
@@ -843,7 +841,7 @@ public sealed partial class NvrServer : IDisposable
             VideoFrameHeader.Write(header, flags, sequence, rtp, ticks);
             lock (_writeLock)
             {
-                prefix[0] = 2; // video frame
+                prefix[0] = Protocol.KindVideo;
                 // Each frame on the wire is a five-byte prefix (type, then a big-endian length of
                 // header plus body), followed by the fixed header and the body. All three are
                 // written under one lock, so a JSON message from another thread cannot land
@@ -862,7 +860,7 @@ public sealed partial class NvrServer : IDisposable
             AudioFrameHeader.Write(header, flags, time90k, ticks, samples);
             lock (_writeLock)
             {
-                prefix[0] = 3; // audio frame
+                prefix[0] = Protocol.KindAudio;
                 // Audio frames use type 3 with a 17-byte header. Video frames use type 2 with a
                 // 21-byte header.
                 BinaryPrimitives.WriteInt32BigEndian(prefix.AsSpan(1), header.Length + data.Length);
