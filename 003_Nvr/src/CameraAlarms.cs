@@ -224,7 +224,7 @@ internal sealed class CameraAlarms
             var text = string.IsNullOrEmpty(detail) ? what : what + " (" + detail + ")";
             // A 0 from a missing journal is still stored, so the run counts as open. End skips
             // journalling for it.
-            _open[rule.Id] = journal?.EventStarted(camera.Id, "alarm", rule.Id, text, DateTime.UtcNow) ?? 0;
+            _open[rule.Id] = journal?.EventStarted(camera.Id, EventKinds.Alarm, rule.Id, text, DateTime.UtcNow) ?? 0;
             _openNames[rule.Id] = what;
             log.LogInformation("{Camera}: alarm \"{Alarm}\" on{Detail}", camera.Name, what,
                 string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")");

@@ -258,7 +258,7 @@ public sealed class StorageSettings
 
     public List<string> PreviousPaths { get; set; } = new();
 
-    public string WhenFull { get; set; } = "deleteOldest";
+    public string WhenFull { get; set; } = StorageFullActions.DeleteOldest;
     public int DeleteScheduledAfterDays { get; set; }
     public int DeleteAllAfterDays { get; set; }
 }

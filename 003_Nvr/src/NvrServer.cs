@@ -558,7 +558,7 @@ public sealed partial class NvrServer : IDisposable
         private bool MakesNoEvents(Camera camera)
         {
             lock (_server._config.Sync)
-                return camera.Config.Motion.Source == "none" && !camera.Config.Alarms.Any(a => a.Enabled);
+                return camera.Config.Motion.Source == MotionSources.None && !camera.Config.Alarms.Any(a => a.Enabled);
         }
 
         private bool RecordsContinuously(Camera camera)
@@ -1257,11 +1257,11 @@ public sealed partial class NvrServer : IDisposable
                     if (alarm.End <= t || alarm.Start >= span.EndUtc) continue;
                     var s = alarm.Start > t ? alarm.Start : t;
                     var e = alarm.End < span.EndUtc ? alarm.End : span.EndUtc;
-                    Add(t, s, "scheduled");
-                    Add(s, e, "motion");
+                    Add(t, s, ClipKinds.Scheduled);
+                    Add(s, e, ClipKinds.Motion);
                     t = e;
                 }
-                Add(t, span.EndUtc, "scheduled");
+                Add(t, span.EndUtc, ClipKinds.Scheduled);
             }
 
             void Add(DateTime s, DateTime e, string kind)
@@ -1274,13 +1274,13 @@ public sealed partial class NvrServer : IDisposable
             for (var i = 0; i < clips.Count; i++)
             {
                 var clip = clips[i];
-                if (clip.Kind != "scheduled" || clip.EndUtc - clip.StartUtc > Sliver) continue;
+                if (clip.Kind != ClipKinds.Scheduled || clip.EndUtc - clip.StartUtc > Sliver) continue;
 
                 // A short scheduled clip is folded into a motion clip that ends within a second
                 // before it. Failing that, it joins one that starts within a second after it. The
                 // index steps back after the removal so the next clip is not skipped.
-                var before = i > 0 && clips[i - 1].Kind == "motion" && clips[i - 1].EndUtc >= clip.StartUtc.AddSeconds(-1);
-                var after = i + 1 < clips.Count && clips[i + 1].Kind == "motion" && clips[i + 1].StartUtc <= clip.EndUtc.AddSeconds(1);
+                var before = i > 0 && clips[i - 1].Kind == ClipKinds.Motion && clips[i - 1].EndUtc >= clip.StartUtc.AddSeconds(-1);
+                var after = i + 1 < clips.Count && clips[i + 1].Kind == ClipKinds.Motion && clips[i + 1].StartUtc <= clip.EndUtc.AddSeconds(1);
                 if (before) { clips[i - 1] = clips[i - 1] with { EndUtc = clip.EndUtc }; clips.RemoveAt(i--); }
                 else if (after) { clips[i + 1] = clips[i + 1] with { StartUtc = clip.StartUtc }; clips.RemoveAt(i--); }
             }

@@ -380,7 +380,7 @@ public sealed class StorageKeeper : IDisposable
         // retention freed.
         var states = config.Select(Look).ToList();
         // With "stopRecording" full drives are left as they are and recording stops instead.
-        if (whenFull != "stopRecording" && _journal != null) MakeRoom(states);
+        if (whenFull != StorageFullActions.StopRecording && _journal != null) MakeRoom(states);
         // The same rule as the placement methods, so a drive counted as not full is one a new file
         // can be placed on.
         bool full = !states.Any(v => v.Problem == null && v.Room >= MinimumRoomOf(v));
@@ -396,7 +396,7 @@ public sealed class StorageKeeper : IDisposable
         }
         if (full && !was)
             _log.LogError("Storage full: no recording volume has room left{Why} - recording has stopped",
-                          whenFull == "stopRecording" ? " (set to stop recording when full)" : "");
+                          whenFull == StorageFullActions.StopRecording ? " (set to stop recording when full)" : "");
         else if (!full && was)
             _log.LogInformation("Storage has room again - recording resumes");
 

@@ -21,7 +21,7 @@ public sealed record MotionGridMessage(
     string? Snapshot,
     // The shape the camera draws: "cells" set/clear a fixed Columns x Rows
     // grid.  A message that does not say otherwise carries "cells".
-    string Kind = "cells",
+    string Kind = MotionGridKinds.Cells,
     List<MotionRegionInfo>? Regions = null,
     int MaxRegions = 0,
     int MinPoints = 0,

@@ -14,7 +14,7 @@ public sealed record StorageMessage(
     List<StorageDrive> Drives,
     string Problem,
     List<StorageVolumeInfo>? Volumes = null,
-    string WhenFull = "deleteOldest",
+    string WhenFull = StorageFullActions.DeleteOldest,
     bool Full = false,
     long ReserveBytes = 0,
     int? DeleteScheduledAfterDays = null,
