@@ -409,7 +409,7 @@ public sealed class NvrJournal : IDisposable
     }
 
     /// <summary>
-    /// Walks <paramref name="root"/> (camera/date/profile tree, exactly where the recorder spools) and records
+    /// Walks <paramref name="root"/> (camera/profile/date tree, exactly where the recorder spools) and records
     /// every complete recording the journal does not know about: length from the file itself, end from its
     /// mtime, start from the two. Returns how many were added. Safe to call again at any time — already-indexed
     /// paths are skipped, and a file still being written is left for next time.
@@ -435,10 +435,10 @@ public sealed class NvrJournal : IDisposable
             // they are still unknown.
             if (stopping()) break;
             if (known.Contains(file)) continue;
-            // Only files at camera/date/profile/file depth, and nothing still being written.
-            var profile = System.IO.Path.GetDirectoryName(file);
-            var day = profile == null ? null : System.IO.Path.GetDirectoryName(profile);
-            var cameraDir = day == null ? null : System.IO.Path.GetDirectoryName(day);
+            // Only files at camera/profile/date/file depth, and nothing still being written.
+            var dateDir = System.IO.Path.GetDirectoryName(file);
+            var profileDir = dateDir == null ? null : System.IO.Path.GetDirectoryName(dateDir);
+            var cameraDir = profileDir == null ? null : System.IO.Path.GetDirectoryName(profileDir);
             // The parent of cameraDir must be the root itself, so only files exactly three folders
             // below root are taken. Shallower or deeper files are skipped even though the
             // enumeration reaches further.
@@ -458,7 +458,7 @@ public sealed class NvrJournal : IDisposable
                 // The start is derived from the end. For example, an mtime of 12:10:00 and a
                 // scanned length of 10 minutes give a start of 12:00:00.
                 RecordingFinished(cameraOf(System.IO.Path.GetFileName(cameraDir)),
-                    System.IO.Path.GetFileName(day!), file,
+                    System.IO.Path.GetFileName(profileDir!), file,
                     info.LastWriteTimeUtc - length, info.LastWriteTimeUtc);
                 added++;
             }
