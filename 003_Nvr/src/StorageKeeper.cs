@@ -361,11 +361,11 @@ public sealed class StorageKeeper : IDisposable
 
     private void Check()
     {
-        List<RecordingVolume> config;
+        List<RecordingVolume> volumes;
         string whenFull;
         lock (_config.Sync)
         {
-            config = _config.Storage.Volumes.Select(v => new RecordingVolume
+            volumes = _config.Storage.Volumes.Select(v => new RecordingVolume
             {
                 Path = _config.Resolve(v.Path), LimitBytes = v.LimitBytes,
                 NetworkUser = v.NetworkUser, NetworkPassword = v.NetworkPassword,
@@ -378,7 +378,7 @@ public sealed class StorageKeeper : IDisposable
 
         // Each drive is measured after retention has run, so the room counted reflects what
         // retention freed.
-        var states = config.Select(Look).ToList();
+        var states = volumes.Select(Look).ToList();
         // With "stopRecording" full drives are left as they are and recording stops instead.
         if (whenFull != StorageFullActions.StopRecording && _journal != null) MakeRoom(states);
         // The same rule as the placement methods, so a drive counted as not full is one a new file
