@@ -216,11 +216,10 @@ public sealed class NvrRecordings : IDisposable
                         attempts++;
                     else
                     {
-                        string detail = ex is IOException io && io.InnerException is SocketException s
+                        return ex is IOException io && io.InnerException is SocketException s
                             && s.SocketErrorCode == SocketError.TimedOut
                             ? $"The NVR sent nothing for {FetchTimeout.TotalSeconds:0} s."
                             : "The connection to the NVR was lost: " + ex.Message;
-                        return detail;
                     }
                 }
                 catch { connection.Dispose(); throw; }

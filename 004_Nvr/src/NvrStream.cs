@@ -221,18 +221,18 @@ public sealed class NvrStream : IDisposable
                 // A video frame needs at least a 21 byte head: flags at 0, an Int64 at 1, a UInt32
                 // at 9 and an Int64 at 13. Shorter frames and unknown types are skipped so the
                 // stream keeps going.
-                if (type != 2 || bytes.Length < 21)
+                if (type != Protocol.KindVideo || bytes.Length < 21)
                     continue;
                 var body = 21;
-                long captureUs = 0;
+                long cameraUtcTicks = 0;
                 // Flag bit 8 adds an 8 byte capture time after the head. With the flag set, the
-                // data starts at byte 29; without it, at byte 21 and captureUs stays 0.
+                // data starts at byte 29; without it, at byte 21 and cameraUtcTicks stays 0.
                 if ((bytes[0] & 8) != 0)
                 {
                     // A flagged head carries a capture time; a head too short for it is skipped whole.
                     if (bytes.Length < body + 8)
                         continue;
-                    captureUs = BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(body));
+                    cameraUtcTicks = BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(body));
                     body += 8;
                 }
                 onFrame(new NvrVideoFrame(bytes[0],
@@ -240,7 +240,7 @@ public sealed class NvrStream : IDisposable
                                           BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(9)),
                                           BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(13)),
                                           bytes.AsSpan(body),
-                                          captureUs));
+                                          cameraUtcTicks));
             }
             return "Stopped.";
         }
