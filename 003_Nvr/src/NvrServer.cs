@@ -710,11 +710,11 @@ public sealed partial class NvrServer : IDisposable
             var started = false;
             var origin = DateTime.UtcNow.Ticks;
             var cameraTicksBytes = new byte[8];
-            var header = new byte[21];
+            var header = new byte[VideoFrameHeader.Size];
             var prefix = new byte[5];
             var body = new MemoryStream();
             Mp4AudioConfig? audioConfig = null;
-            var audioHeader = new byte[17];
+            var audioHeader = new byte[AudioFrameHeader.Size];
             var clockRate = 90000;
             uint lastRtp = 0;
             long lastArrived = 0;
@@ -743,7 +743,7 @@ public sealed partial class NvrServer : IDisposable
                     // The first sound after a start or a video discontinuity, or sound the ring
                     // marks as fresh, carries flag 2. This makes the player resynchronise instead
                     // of bridging the gap.
-                    var audioFlags = sound.Fresh | audioFresh ? (byte)2 : (byte)0; // 2: discontinuity
+                    var audioFlags = sound.Fresh | audioFresh ? AudioFrameHeader.Discontinuity : (byte)0;
                     audioFresh = false;
                     WriteAudio(audioHeader, prefix, sound.Data, audioFlags, time, sound.ArrivedUtc.Ticks, sound.Samples);
                 }
@@ -802,15 +802,15 @@ public sealed partial class NvrServer : IDisposable
 
                 var frame = next.Frame;
                 byte flags = 0;
-                if (frame.IsKeyFrame) flags |= 1;     // key frame
-                if (next.Discontinuity) flags |= 2;   // discontinuity
+                if (frame.IsKeyFrame) flags |= VideoFrameHeader.KeyFrame;
+                if (next.Discontinuity) flags |= VideoFrameHeader.Discontinuity;
                 body.SetLength(0);
 
                 // The camera's own clock, when asked for and known, leads the body.
                 var cameraTicks = cameraTime ? subscription.Session.CameraTimeTicks(frame.RtpTimestamp) : 0;
                 if (cameraTicks > 0)
                 {
-                    flags |= 8;
+                    flags |= VideoFrameHeader.HasCameraTime;
                     BinaryPrimitives.WriteInt64BigEndian(cameraTicksBytes, cameraTicks);
                     body.Write(cameraTicksBytes, 0, cameraTicksBytes.Length);
                 }
@@ -819,7 +819,7 @@ public sealed partial class NvrServer : IDisposable
                 var sets = next.ParameterSets;
                 if (sets is { Count: > 0 })
                 {
-                    flags |= 4;
+                    flags |= VideoFrameHeader.HasParameterSets;
                     foreach (var set in sets)
                     {
                         body.Write(StartCode);
@@ -1330,7 +1330,7 @@ public sealed partial class NvrServer : IDisposable
             var withAudio = request.Audio && (speed == 1 || speed <= 0);
 
             RecordedAudioTrack? audioTrack = null;
-            var audioHeader = new byte[17];
+            var audioHeader = new byte[AudioFrameHeader.Size];
             var lastAudioWall = DateTime.MinValue;
             var audioFresh = true;
             var audioSent = 0;
@@ -1340,7 +1340,7 @@ public sealed partial class NvrServer : IDisposable
                 _user!.Name, _remote, request.Camera, profile, from,
                 speed > 0 && speed != 1 ? $" at {speed:0.##}x" : speed <= 0 ? " (fetch)" : "");
 
-            var header = new byte[21];
+            var header = new byte[VideoFrameHeader.Size];
             var prefix = new byte[5];
             var body = new MemoryStream();
             var clock = Stopwatch.StartNew();
@@ -1443,7 +1443,7 @@ public sealed partial class NvrServer : IDisposable
                             }
                         }
 
-                        var soundFlags = audioFresh ? (byte)2 : (byte)0; // 2: discontinuity
+                        var soundFlags = audioFresh ? AudioFrameHeader.Discontinuity : (byte)0;
                         audioFresh = false;
                         WriteAudio(audioHeader, prefix, audio.Data, soundFlags, (uint)(long)(at * 90000), wall.Ticks, audio.AudioSamples);
                         audioSent++;
@@ -1453,13 +1453,13 @@ public sealed partial class NvrServer : IDisposable
                     {
                         if (needKey && !frame.IsKeyFrame) return;
 
-                        var flags = frame.IsKeyFrame ? (byte)1 : (byte)0; // 1: key frame
+                        var flags = frame.IsKeyFrame ? VideoFrameHeader.KeyFrame : (byte)0;
                         body.SetLength(0);
                         // The file's parameter sets ride with a key frame that does not begin with its own.
                         if (frame.IsKeyFrame && reader.ParameterSets.Length > 0
                             && !StartsWithParameterSet(frame.AnnexB, reader.Codec))
                         {
-                            flags |= 4; // parameter sets in the body
+                            flags |= VideoFrameHeader.HasParameterSets;
                             body.Write(reader.ParameterSets);
                         }
                         needKey = false;
@@ -1471,7 +1471,7 @@ public sealed partial class NvrServer : IDisposable
                             // 12:05:00 follow one another on the wire.
                             if (wallGap > PlaybackGap)
                             {
-                                flags |= 2; // discontinuity
+                                flags |= VideoFrameHeader.Discontinuity;
                                 wallGap = TimeSpan.Zero;
                                 audioFresh = true;
                             }

@@ -291,9 +291,9 @@ public readonly ref struct NvrVideoFrame
     /// Bit 0 marks a key frame, bit 1 a discontinuity and bit 2 inline parameter sets; for example,
     /// flags 5 means a key frame that carries parameter sets.
     /// </summary>
-    public bool IsKeyFrame => (Flags & 1) != 0;
-    public bool Discontinuity => (Flags & 2) != 0;
-    public bool HasParameterSets => (Flags & 4) != 0;
+    public bool IsKeyFrame => (Flags & VideoFrameHeader.KeyFrame) != 0;
+    public bool Discontinuity => (Flags & VideoFrameHeader.Discontinuity) != 0;
+    public bool HasParameterSets => (Flags & VideoFrameHeader.HasParameterSets) != 0;
 }
 
 /// <summary>One packet of received audio.</summary>
@@ -314,5 +314,5 @@ public readonly ref struct NvrAudioFrame
     /// <summary>
     /// Uses the same bit as the video discontinuity flag.
     /// </summary>
-    public bool Discontinuity => (Flags & 2) != 0;
+    public bool Discontinuity => (Flags & AudioFrameHeader.Discontinuity) != 0;
 }

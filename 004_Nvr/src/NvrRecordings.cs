@@ -161,22 +161,22 @@ public sealed class NvrRecordings : IDisposable
                             case Protocol.KindVideo:
                                 // 21 bytes of header: 1, then 8 big-endian, then 4, then 8. A
                                 // shorter frame is skipped and not treated as an error.
-                                if (frame.Value.Payload.Length >= 21)
+                                if (frame.Value.Payload.Length >= VideoFrameHeader.Size)
                                     onFrame(new NvrVideoFrame(frame.Value.Payload[0],
                                         System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(1)),
                                         System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(9)),
                                         System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(13)),
-                                        frame.Value.Payload.AsSpan(21)));
+                                        frame.Value.Payload.AsSpan(VideoFrameHeader.Size)));
                                 break;
                             case Protocol.KindAudio:
                                 // 17 bytes of header: 1, then 4, then 8, then 4 big-endian. Audio
                                 // frames are dropped when no handler was given.
-                                if (onAudio != null && frame.Value.Payload.Length >= 17)
+                                if (onAudio != null && frame.Value.Payload.Length >= AudioFrameHeader.Size)
                                     onAudio(new NvrAudioFrame(frame.Value.Payload[0],
                                         System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(1)),
                                         System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(frame.Value.Payload.AsSpan(5)),
                                         System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(frame.Value.Payload.AsSpan(13)),
-                                        frame.Value.Payload.AsSpan(17)));
+                                        frame.Value.Payload.AsSpan(AudioFrameHeader.Size)));
                                 break;
                             case Protocol.KindJson:
                                 using (var doc = JsonDocument.Parse(frame.Value.Payload))

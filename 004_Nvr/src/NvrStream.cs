@@ -198,12 +198,12 @@ public sealed class NvrStream : IDisposable
                 if (type == Protocol.KindAudio)
                 {
                     // An audio frame has a 17 byte head before its data.
-                    if (onAudio != null && bytes.Length > 17)
+                    if (onAudio != null && bytes.Length > AudioFrameHeader.Size)
                         onAudio(new NvrAudioFrame(bytes[0],
                                                   BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(1)),
                                                   BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(5)),
                                                   BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(13)),
-                                                  bytes.AsSpan(17)));
+                                                  bytes.AsSpan(AudioFrameHeader.Size)));
                     continue;
                 }
                 if (type == Protocol.KindJson)
@@ -221,19 +221,19 @@ public sealed class NvrStream : IDisposable
                 // A video frame needs at least a 21 byte head: flags at 0, an Int64 at 1, a UInt32
                 // at 9 and an Int64 at 13. Shorter frames and unknown types are skipped so the
                 // stream keeps going.
-                if (type != Protocol.KindVideo || bytes.Length < 21)
+                if (type != Protocol.KindVideo || bytes.Length < VideoFrameHeader.Size)
                     continue;
-                var body = 21;
+                var body = VideoFrameHeader.Size;
                 long cameraUtcTicks = 0;
                 // Flag bit 8 adds an 8 byte capture time after the head. With the flag set, the
                 // data starts at byte 29; without it, at byte 21 and cameraUtcTicks stays 0.
-                if ((bytes[0] & 8) != 0)
+                if ((bytes[0] & VideoFrameHeader.HasCameraTime) != 0)
                 {
                     // A flagged head carries a capture time; a head too short for it is skipped whole.
-                    if (bytes.Length < body + 8)
+                    if (bytes.Length < body + VideoFrameHeader.CameraTimeSize)
                         continue;
                     cameraUtcTicks = BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(body));
-                    body += 8;
+                    body += VideoFrameHeader.CameraTimeSize;
                 }
                 onFrame(new NvrVideoFrame(bytes[0],
                                           BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(1)),
