@@ -41,10 +41,10 @@ public static class OnvifMotionGrid
         foreach (string token in AnalyticsConfigurationTokens(c))
         {
             // The token is escaped because it is placed into the request as raw XML text.
-            string params_ = "<ConfigurationToken>" + System.Net.WebUtility.HtmlEncode(token) + "</ConfigurationToken>";
+            string tokenXml = "<ConfigurationToken>" + System.Net.WebUtility.HtmlEncode(token) + "</ConfigurationToken>";
             XDocument analytics;
             try { analytics = c.Call("http://www.onvif.org/ver20/analytics/wsdl", "GetAnalyticsModules",
-                      $"<GetAnalyticsModules xmlns=\"http://www.onvif.org/ver20/analytics/wsdl\">{params_}</GetAnalyticsModules>"); }
+                      $"<GetAnalyticsModules xmlns=\"http://www.onvif.org/ver20/analytics/wsdl\">{tokenXml}</GetAnalyticsModules>"); }
             catch (InvalidOperationException) { continue; }
 
             XElement? mod = analytics.Descendants().FirstOrDefault(e => e.Name.LocalName == "AnalyticsModule"
@@ -52,7 +52,7 @@ public static class OnvifMotionGrid
             if (mod is null) continue;
 
             XDocument rules = c.Call("http://www.onvif.org/ver20/analytics/wsdl", "GetRules",
-                $"<GetRules xmlns=\"http://www.onvif.org/ver20/analytics/wsdl\">{params_}</GetRules>");
+                $"<GetRules xmlns=\"http://www.onvif.org/ver20/analytics/wsdl\">{tokenXml}</GetRules>");
 
             XElement? r = rules.Descendants().FirstOrDefault(e => e.Name.LocalName == "Rule"
                                                               && IsType(e, CellRule));
