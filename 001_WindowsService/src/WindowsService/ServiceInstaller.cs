@@ -34,8 +34,7 @@ public class ServiceInstaller
     private bool DoesServiceExist(string serviceName, string machineName)
     {
         ServiceController[] services = ServiceController.GetServices(machineName);
-        var service = services.FirstOrDefault(s => s.ServiceName == serviceName);
-        return service != null;
+        return services.FirstOrDefault(s => s.ServiceName == serviceName) != null;
     }
 
     private ServiceController GetService(string serviceName, string machineName)
